@@ -1,0 +1,148 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security;
+
+/// <summary>
+/// Native entry points of the embedded engine plus the callbacks it invokes; every import uses the
+/// C calling convention so the caller cleans the stack.
+/// </summary>
+internal class Module1{
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void php_info_print_table_end();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int zend_register_ini_entries(_zend_ini_entry* p0, int p1, void*** p2);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int _array_init(_zval_struct* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void sapi_shutdown();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void php_info_print_table_start();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void php_info_print_table_colspan_header(int p0, sbyte* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int php_execute_script(_zend_file_handle* p0, void*** p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void display_ini_entries(_zend_module_entry* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int php_body_write(sbyte* p0, uint p1, void*** p2);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void php_register_variable(sbyte* p0, sbyte* p1, _zval_struct* p2, void*** p3);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int add_assoc_string_ex(_zval_struct* p0, sbyte* p1, uint p2, sbyte* p3, int p4);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int php_module_startup(_sapi_module_struct* p0, _zend_module_entry* p1, uint p2);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern void tsrm_shutdown();
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int php_request_startup(void*** p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void* ts_resource_ex(int p0, uint* p1);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void sapi_startup(_sapi_module_struct* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe int tsrm_startup(int p0, int p1, int p2, sbyte* p3);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void php_request_shutdown(void* p0);
+
+    [DllImport("", EntryPoint = "", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
+    [SuppressUnmanagedCodeSecurity]
+    public static extern unsafe void zend_unregister_ini_entries(int p0, void*** p1);
+
+    /// <summary>
+    /// Module shutdown callback: releases the settings this module registered under its module
+    /// number, so none outlive the module. Returning 0 reports success to the engine.
+    /// </summary>
+    internal unsafe static int ModuleShutdown(int type, int module_number, void*** tsrm_ls){
+        zend_unregister_ini_entries(module_number, tsrm_ls);
+        return 0;
+    }
+
+    /// <summary>
+    /// Per-request activation hook; nothing is set up per request, so it always reports success.
+    /// </summary>
+    internal unsafe static int ActivateRequest(void*** tsrm_ls){
+        return 0;
+    }
+
+    internal unsafe static int DeactivateRequest(void*** tsrm_ls){
+        return 0;
+    }
+
+    /// <summary>
+    /// The server context begins with a GCHandle stored as a 32-bit int that points at the managed
+    /// SAPIBase. A null context means no request is bound, so the flush is skipped.
+    /// </summary>
+    internal unsafe static void FlushOutput(void* server_context){
+        if(server_context != null){
+            // Reading only 4 bytes truncates the handle on a 64-bit process; this path assumes
+            // 32-bit pointers.
+            int handleValue = *(int*)server_context;
+            IntPtr handlePtr = (IntPtr)handleValue;
+            // The cast throws if the stored value is not a live allocated handle, so
+            // FreeContextHandle must not have run first.
+            GCHandle hnd = (GCHandle)handlePtr;
+            ZalnoNo.PHP.SAPIBase sapi = (ZalnoNo.PHP.SAPIBase)hnd.Target;
+            sapi.SAPI_Flush();
+        }
+    }
+
+    /// <summary>
+    /// Writes 1 into the first byte of the per-thread globals; all other fields are left as the
+    /// engine allocated them.
+    /// </summary>
+    internal unsafe static void InitGlobals(ZalnoNo.PHP._zend_pws_globals* pws_globals, void*** tsrm_ls){
+        *(sbyte*)pws_globals = 1;
+    }
+
+    /// <summary>
+    /// Nothing to release because InitGlobals allocates nothing.
+    /// </summary>
+    internal unsafe static void DestroyGlobals(ZalnoNo.PHP._zend_pws_globals* pws_globals, void*** tsrm_ls){}
+
+    /// <summary>
+    /// Frees the handle kept in the first int of the context and zeroes that slot, so a later
+    /// FlushOutput sees 0 there instead of a freed handle. This must run only once per handle,
+    /// since freeing the same handle twice throws.
+    /// </summary>
+    internal unsafe static void FreeContextHandle(ZalnoNo.PHP.Context* context){
+        IntPtr handlePtr = new IntPtr(*(int*)context);
+        GCHandle hnd = (GCHandle)handlePtr;
+        hnd.Free();
+        *(int*)context = 0;
+    }
+}
