@@ -1,6 +1,6 @@
 using System;
 using System.Data;
-using ZalnoNo.XmlaProvider.ODBC.ODBC32;
+using static ZalnoNo.XmlaProvider.ODBC.ODBC32;
 
 namespace ZalnoNo.XmlaProvider
 {

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Web;
 using System.Web.Services;
+using System.Web.Services.Description;
 using System.Web.Services.Protocols;
 using System.Xml.Serialization;
 
@@ -115,6 +116,15 @@ namespace ZalnoNo.XmlaProvider
 		public Properties Properties;
 	}
 	
+	/// <summary>
+	/// The command of an Execute request: its statement.
+	/// </summary>
+	[XmlType(AnonymousType = true)]
+	public class Command
+	{
+		public string Statement;
+	}
+
 	[XmlType(AnonymousType = true)]
 	public class DiscoverResponse
 	{

@@ -1,5 +1,5 @@
 using System;
-using ZalnoNo.XmlaProvider.ODBC.ODBC32;
+using static ZalnoNo.XmlaProvider.ODBC.ODBC32;
 
 namespace ZalnoNo.XmlaProvider
 {

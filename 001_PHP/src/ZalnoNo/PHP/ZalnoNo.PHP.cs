@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Collections.Specialized;
 using System.Runtime.InteropServices;
@@ -89,6 +90,197 @@ namespace ZalnoNo.PHP
         public abstract int SAPI_ReadPost(byte[] data, int length);
 
         public abstract void SAPI_LogMessage(string message);
+
+        /// <summary>
+        /// Starts the engine once per process: thread resources, the server API, then the engine
+        /// with this host's module.
+        /// </summary>
+        public static unsafe void Startup()
+        {
+            Module1.tsrm_startup(1, 1, 0, null);
+            Module1.ts_resource_ex(0, null);
+
+            _sapiModule = (_sapi_module_struct*)Marshal.AllocHGlobal(sizeof(_sapi_module_struct));
+            _sapiModule->name = Ansi(ServerApi);
+            _sapiModule->pretty_name = Ansi(ServerApi);
+            _sapiModule->ub_write = Callback(new UbWriteFunc(OnWrite));
+            _sapiModule->flush = Callback(new FlushFunc(Module1.FlushOutput));
+            _sapiModule->send_headers = Callback(new SendHeadersFunc(OnSendHeaders));
+            _sapiModule->send_header = Callback(new SendHeaderFunc(OnSendHeader));
+            _sapiModule->read_post = Callback(new ReadPostFunc(OnReadPost));
+            _sapiModule->read_cookies = Callback(new ReadCookiesFunc(OnReadCookies));
+            _sapiModule->register_server_variables = Callback(new RegisterVariablesFunc(OnRegisterVariables));
+            _sapiModule->log_message = Callback(new LogMessageFunc(OnLogMessage));
+            _sapiModule->php_ini_path_override = Ansi(PHPIniPathOverride);
+            Module1.sapi_startup(_sapiModule);
+
+            _moduleEntry = (_zend_module_entry*)Marshal.AllocHGlobal(sizeof(_zend_module_entry));
+            _moduleEntry->name = Ansi(ServerApi);
+            _moduleEntry->version = Ansi(HostingVersion);
+            _moduleEntry->globals_size = sizeof(_zend_pws_globals);
+            _moduleEntry->globals_ctor = Callback(new GlobalsFunc(Module1.InitGlobals));
+            _moduleEntry->globals_dtor = Callback(new GlobalsFunc(Module1.DestroyGlobals));
+            _moduleEntry->module_shutdown_func = Callback(new ModuleShutdownFunc(Module1.ModuleShutdown));
+            _moduleEntry->request_startup_func = Callback(new RequestFunc(Module1.ActivateRequest));
+            _moduleEntry->request_shutdown_func = Callback(new RequestFunc(Module1.DeactivateRequest));
+            if (Module1.php_module_startup(_sapiModule, _moduleEntry, 1) != 0)
+                throw new InvalidOperationException("php_module_startup failed");
+        }
+
+        public static unsafe void Shutdown()
+        {
+            Module1.sapi_shutdown();
+            Module1.tsrm_shutdown();
+            foreach (IntPtr p in _allocated)
+                Marshal.FreeHGlobal(p);
+            _allocated.Clear();
+            _callbacks.Clear();
+        }
+
+        /// <summary>
+        /// Runs GetFilePathTranslated as one request, with this instance as its server context.
+        /// </summary>
+        public unsafe void Handle()
+        {
+            void*** tsrm_ls = (void***)Module1.ts_resource_ex(0, null);
+            // SG(server_context) is the first field of the SAPI globals, the resource that
+            // sapi_startup allocated first.
+            void** sapiGlobals = (void**)(*tsrm_ls)[0];
+            Context context;
+            context.handle = (int)GCHandle.ToIntPtr(GCHandle.Alloc(this));
+            sapiGlobals[0] = &context;
+            IntPtr script = Marshal.StringToHGlobalAnsi(GetFilePathTranslated());
+            try
+            {
+                if (Module1.php_request_startup(tsrm_ls) == 0)
+                {
+                    _zend_file_handle file;
+                    file.filename = (sbyte*)script;
+                    Module1.php_execute_script(&file, tsrm_ls);
+                }
+                Module1.php_request_shutdown(null);
+            }
+            finally
+            {
+                sapiGlobals[0] = null;
+                Module1.FreeContextHandle(&context);
+                Marshal.FreeHGlobal(script);
+                if (__cookie != null)
+                {
+                    Marshal.FreeHGlobal((IntPtr)__cookie);
+                    __cookie = null;
+                }
+            }
+        }
+
+        private static unsafe SAPIBase FromContext(void*** tsrm_ls)
+        {
+            Context* context = *(Context**)(*tsrm_ls)[0];
+            return (SAPIBase)GCHandle.FromIntPtr((IntPtr)context->handle).Target;
+        }
+
+        private static unsafe int OnWrite(sbyte* str, uint length, void*** tsrm_ls)
+        {
+            byte[] data = new byte[length];
+            Marshal.Copy((IntPtr)str, data, 0, (int)length);
+            return FromContext(tsrm_ls).SAPI_Write(data, (int)length);
+        }
+
+        private static unsafe int OnSendHeaders(byte sendDefaultContentType, int statusCode, sbyte* statusLine, void*** tsrm_ls)
+        {
+            FromContext(tsrm_ls).SAPI_SendHeaders(sendDefaultContentType != 0, statusCode, Marshal.PtrToStringAnsi((IntPtr)statusLine));
+            return 0;
+        }
+
+        private static unsafe void OnSendHeader(sbyte* header, void*** tsrm_ls)
+        {
+            FromContext(tsrm_ls).SAPI_AddHeader(Marshal.PtrToStringAnsi((IntPtr)header));
+        }
+
+        private static unsafe int OnReadPost(sbyte* buffer, uint count, void*** tsrm_ls)
+        {
+            byte[] data = new byte[count];
+            int n = FromContext(tsrm_ls).SAPI_ReadPost(data, (int)count);
+            Marshal.Copy(data, 0, (IntPtr)buffer, n);
+            return n;
+        }
+
+        /// <summary>The cookie string stays in __cookie until the request ends.</summary>
+        private static unsafe sbyte* OnReadCookies(void*** tsrm_ls)
+        {
+            SAPIBase sapi = FromContext(tsrm_ls);
+            string cookie = sapi.GetCookie();
+            if (cookie != null)
+                sapi.__cookie = (sbyte*)Marshal.StringToHGlobalAnsi(cookie);
+            return sapi.__cookie;
+        }
+
+        private static unsafe void OnRegisterVariables(_zval_struct* track_vars_array, void*** tsrm_ls)
+        {
+            NameValueCollection vars = FromContext(tsrm_ls).GetServerVariables();
+            if (vars == null)
+                return;
+            foreach (string name in vars.AllKeys)
+            {
+                string value = vars[name];
+                if (value == null)
+                    continue;
+                IntPtr n = Marshal.StringToHGlobalAnsi(name);
+                IntPtr v = Marshal.StringToHGlobalAnsi(value);
+                Module1.php_register_variable((sbyte*)n, (sbyte*)v, track_vars_array, tsrm_ls);
+                Marshal.FreeHGlobal(n);
+                Marshal.FreeHGlobal(v);
+            }
+        }
+
+        private static unsafe void OnLogMessage(sbyte* message, void*** tsrm_ls)
+        {
+            FromContext(tsrm_ls).SAPI_LogMessage(Marshal.PtrToStringAnsi((IntPtr)message));
+        }
+
+        private static unsafe sbyte* Ansi(string s)
+        {
+            if (s == null)
+                return null;
+            IntPtr p = Marshal.StringToHGlobalAnsi(s);
+            _allocated.Add(p);
+            return (sbyte*)p;
+        }
+
+        /// <summary>The delegate is kept alive for as long as the engine may call it.</summary>
+        private static IntPtr Callback(Delegate d)
+        {
+            _callbacks.Add(d);
+            return Marshal.GetFunctionPointerForDelegate(d);
+        }
+
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate int UbWriteFunc(sbyte* str, uint length, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate void FlushFunc(void* server_context);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate int SendHeadersFunc(byte sendDefaultContentType, int statusCode, sbyte* statusLine, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate void SendHeaderFunc(sbyte* header, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate int ReadPostFunc(sbyte* buffer, uint count, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate sbyte* ReadCookiesFunc(void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate void RegisterVariablesFunc(_zval_struct* track_vars_array, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate void LogMessageFunc(sbyte* message, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate void GlobalsFunc(_zend_pws_globals* globals, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate int ModuleShutdownFunc(int type, int module_number, void*** tsrm_ls);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        private unsafe delegate int RequestFunc(void*** tsrm_ls);
+
+        private static unsafe _sapi_module_struct* _sapiModule;
+        private static unsafe _zend_module_entry* _moduleEntry;
+        private static System.Collections.Generic.List<IntPtr> _allocated = new System.Collections.Generic.List<IntPtr>();
+        private static System.Collections.Generic.List<Delegate> _callbacks = new System.Collections.Generic.List<Delegate>();
 
         private static string _serverApi = "ZalnoNo Web Server";
         private static string _hostingVersion = "1.0";
