@@ -315,7 +315,7 @@ namespace ZalnoNo.WebServer.Core {
 
                 Console.WriteLine("{0} {1} {2}", Verb, Url, StatusCode);
 
-                IHandler logger = this.Location.Logger;
+                IHandler logger = this.Location == null ? null : this.Location.Logger;
                 if (logger != null) {
                     logger.Handle (this);
                 }

@@ -126,7 +126,7 @@ namespace ZalnoNo.WebServer.Core
           Start();
         }
 
-        LogWrite("{0:yyyy-MM-dd HH:mm:ss} {1} {2} {3} {4} {5} {6} {7} {8} {9}", 
+        LogWrite("{0:yyyy-MM-dd HH:mm:ss} {1} {2} {3} {4} {5} {6} {7} {8} {9} {10}", 
                   now,
                   request.Connection.LocalIP,
                   request.Verb, 
