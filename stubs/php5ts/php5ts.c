@@ -63,6 +63,9 @@ typedef struct thread_resources {
 static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static thread_resources *threads;
 static __thread thread_resources *current;
+/* tsrm_shutdown frees every thread's resources: a thread's pointer from before it is stale. */
+static int generation;
+static __thread int current_generation;
 static sapi_module_struct *sapi;
 static zend_module_entry *module;
 
@@ -77,7 +80,7 @@ static void alloc_module_globals(thread_resources *t)
 
 static thread_resources *thread_get(void)
 {
-	if (!current) {
+	if (!current || current_generation != generation) {
 		thread_resources *t = calloc(1, sizeof *t);
 		t->resources = t->slots;
 		t->slots[0] = calloc(1, sizeof(sapi_globals_struct));
@@ -87,6 +90,7 @@ static thread_resources *thread_get(void)
 		alloc_module_globals(t);
 		pthread_mutex_unlock(&lock);
 		current = t;
+		current_generation = generation;
 	}
 	return current;
 }
@@ -114,7 +118,7 @@ void tsrm_shutdown(void)
 		free(t->slots[1]);
 		free(t);
 	}
-	current = NULL;
+	generation++;
 	pthread_mutex_unlock(&lock);
 }
 
