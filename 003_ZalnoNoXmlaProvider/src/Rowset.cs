@@ -187,7 +187,7 @@ namespace ZalnoNo.XmlaProvider
             {
                 writer.WriteStartElement("root");
                 writer.WriteAttributeString("xmlns",urnxmla+":empty");
-                writer.WriteEndElement();
+                writer.WriteFullEndElement();
             }
             else
             {
