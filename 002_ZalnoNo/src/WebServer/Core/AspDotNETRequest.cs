@@ -131,7 +131,13 @@ namespace ZalnoNo.WebServer.Core
 
     public override string MapPath (string path)
     {
-      return HostingEnvironment.MapPath (path);
+      // Mapped from the application's own paths: on Mono, HostingEnvironment.MapPath calls back
+      // into this method.
+      string appPath = GetAppPath ().TrimEnd ('/');
+      string rest = path ?? "";
+      if (rest.StartsWith (appPath, StringComparison.OrdinalIgnoreCase))
+        rest = rest.Substring (appPath.Length);
+      return Path.Combine (GetAppPathTranslated (), rest.TrimStart ('/').Replace ('/', Path.DirectorySeparatorChar));
     }
 
     public override void SendStatus (int statusCode, string statusDescription)
