@@ -106,7 +106,7 @@ namespace ZalnoNo.WebServer.Core
 
     public System.Web.Hosting.IRegisteredObject CreateRegisteredObject(Type type)
     {
-      return Manager.CreateObject(AppID, type, VirtualPath, PhysicalPath, true, true);
+      return Manager.CreateObject(AppID, type, VirtualPathUtility.RemoveTrailingSlash(VirtualPath), PhysicalPath, true, true);
     }
 
     private EventHandler _hostCreated;
