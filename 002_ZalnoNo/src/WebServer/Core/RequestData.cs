@@ -188,8 +188,13 @@ namespace ZalnoNo.WebServer.Core {
             // stream. Once it is drained it is dropped, and later reads go straight to the
             // connection.
             if (_headerStream != null) {
-                n = _headerStream.Read (buffer, offset, count);
+                // The stream stays in the connection's domain when the request is copied into an
+                // ASP.NET application's, where Read's buffer would not come back: the bytes are
+                // taken from GetBuffer's return value.
+                n = (int) Math.Min (count, _headerStream.Length - _headerStream.Position);
                 if (n > 0) {
+                    Array.Copy (_headerStream.GetBuffer (), _headerStream.Position, buffer, offset, n);
+                    _headerStream.Position += n;
                     return n;
                 }
                 _headerStream = null;
