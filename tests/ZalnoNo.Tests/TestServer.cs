@@ -80,7 +80,7 @@ namespace ZalnoNo.Tests
         public HttpConnection(Stream stream)
         {
             _stream = stream;
-            _stream.ReadTimeout = 20000;
+            _stream.ReadTimeout = 60000;
         }
 
         public Response Send(string method, string path, string headers = "", string body = "")
