@@ -26,6 +26,12 @@ namespace ZalnoNo.Tests
                 _dir, allowBrowse ? "true" : "false", more);
         }
 
+        /// <summary>The files' map with more locations in it.</summary>
+        private string WithLocations(string locations)
+        {
+            return Files().Replace("</map>", locations + "</map>");
+        }
+
         [Fact]
         public void ServesAFileWithItsMimeTypeAndAFolderListing()
         {
@@ -75,7 +81,7 @@ namespace ZalnoNo.Tests
         [Fact]
         public void RedirectSentBeforeALocationIsFoundKeepsItsBody()
         {
-            string maps = Files().Replace("</map>", string.Format("<location virtualPath='/sub/' physicalPath='{0}'/></map>", Path.Combine(_dir, "sub")));
+            string maps = WithLocations(string.Format("<location virtualPath='/sub/' physicalPath='{0}'/>", Path.Combine(_dir, "sub")));
             using (var server = new TestServer(maps))
             {
                 Response r = server.Send("GET", "/sub");
@@ -146,8 +152,7 @@ namespace ZalnoNo.Tests
         [Fact]
         public void DigestAuthenticationAdmitsTheRequiredUserAndGroup()
         {
-            string maps = Files().Replace("</map>", string.Format(
-                "<location virtualPath='/sub/' physicalPath='{0}' requireUser='alice'/><location virtualPath='/staff/' physicalPath='{0}' requireGroup='staff'/></map>", Path.Combine(_dir, "sub")))
+            string maps = WithLocations(string.Format("<location virtualPath='/sub/' physicalPath='{0}' requireUser='alice'/><location virtualPath='/staff/' physicalPath='{0}' requireGroup='staff'/>", Path.Combine(_dir, "sub")))
                 + "<user name='alice' password='secret'/><user name='bob' password='pw' groups='staff, ops'/>";
             using (var server = new TestServer(maps))
             {
@@ -171,7 +176,7 @@ namespace ZalnoNo.Tests
         [Fact]
         public void LocationRedirectReplacesPercentWithTheRestOfThePath()
         {
-            string maps = Files().Replace("</map>", "<location virtualPath='/old/' redirect='http://example.test/new/%'/><location virtualPath='/gone/' redirect='/hello.txt'/></map>");
+            string maps = WithLocations("<location virtualPath='/old/' redirect='http://example.test/new/%'/><location virtualPath='/gone/' redirect='/hello.txt'/>");
             using (var server = new TestServer(maps))
             {
                 Response r = server.Send("GET", "/old/a/b.txt");
@@ -216,7 +221,7 @@ namespace ZalnoNo.Tests
         [Fact]
         public void RequireSslIsForbiddenOnPlainAndServedOverTls()
         {
-            string maps = Files().Replace("</map>", string.Format("<location virtualPath='/sub/' physicalPath='{0}' requireSSL='true'/></map>", Path.Combine(_dir, "sub")));
+            string maps = WithLocations(string.Format("<location virtualPath='/sub/' physicalPath='{0}' requireSSL='true'/>", Path.Combine(_dir, "sub")));
             using (var plain = new TestServer(maps))
                 Assert.Equal(403, plain.Send("GET", "/sub/page.html").Status);
 
@@ -255,7 +260,7 @@ namespace ZalnoNo.Tests
         [Fact]
         public void ResourceHandlerServesAnEmbeddedResource()
         {
-            string maps = Files().Replace("</map>", "<location virtualPath='/res' handler='resource' assembly='ZalnoNo' namespace='ZalnoNo.WebServer.Core'/></map>");
+            string maps = WithLocations("<location virtualPath='/res' handler='resource' assembly='ZalnoNo' namespace='ZalnoNo.WebServer.Core'/>");
             using (var server = new TestServer(maps))
             {
                 Response r = server.Send("GET", "/res/Mimetypes.txt");
@@ -274,7 +279,7 @@ namespace ZalnoNo.Tests
             writer.Add(Encoding.ASCII.GetBytes("zipped page"), "docs/page.html");
             writer.Add(Encoding.ASCII.GetBytes("zipped hello"), "hello.txt");
             writer.Close();
-            string maps = Files().Replace("</map>", string.Format("<location virtualPath='/zip/' physicalPath='{0}' handler='zip'/></map>", zip));
+            string maps = WithLocations(string.Format("<location virtualPath='/zip/' physicalPath='{0}' handler='zip'/>", zip));
             using (var server = new TestServer(maps))
             {
                 Response file = server.Send("GET", "/zip/docs/page.html");
@@ -325,7 +330,7 @@ namespace ZalnoNo.Tests
         [Fact]
         public void ProxyForwardsToAnotherLocationOfTheSameServer()
         {
-            string maps = Files().Replace("</map>", "<location virtualPath='/proxy/' handler='proxy' prefix='http://127.0.0.1:{port}/sub/'/></map>");
+            string maps = WithLocations("<location virtualPath='/proxy/' handler='proxy' prefix='http://127.0.0.1:{port}/sub/'/>");
             using (var server = new TestServer(maps))
             {
                 Response r = server.Send("GET", "/proxy/page.html");
