@@ -1,9 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
 using System.Web;
-using System.Configuration;
 
 namespace ZalnoNo.XmlaProvider
 {
