@@ -100,7 +100,7 @@ namespace ZalnoNo.PHP
             Module1.tsrm_startup(1, 1, 0, null);
             Module1.ts_resource_ex(0, null);
 
-            _sapiModule = (_sapi_module_struct*)Marshal.AllocHGlobal(sizeof(_sapi_module_struct));
+            _sapiModule = (_sapi_module_struct*)Allocate(sizeof(_sapi_module_struct));
             _sapiModule->name = Ansi(ServerApi);
             _sapiModule->pretty_name = Ansi(ServerApi);
             _sapiModule->ub_write = Callback(new UbWriteFunc(OnWrite));
@@ -114,7 +114,7 @@ namespace ZalnoNo.PHP
             _sapiModule->php_ini_path_override = Ansi(PHPIniPathOverride);
             Module1.sapi_startup(_sapiModule);
 
-            _moduleEntry = (_zend_module_entry*)Marshal.AllocHGlobal(sizeof(_zend_module_entry));
+            _moduleEntry = (_zend_module_entry*)Allocate(sizeof(_zend_module_entry));
             _moduleEntry->name = Ansi(ServerApi);
             _moduleEntry->version = Ansi(HostingVersion);
             _moduleEntry->globals_size = sizeof(_zend_pws_globals);
@@ -236,6 +236,14 @@ namespace ZalnoNo.PHP
         private static unsafe void OnLogMessage(sbyte* message, void*** tsrm_ls)
         {
             FromContext(tsrm_ls).SAPI_LogMessage(Marshal.PtrToStringAnsi((IntPtr)message));
+        }
+
+        /// <summary>Memory that the engine keeps until Shutdown frees it.</summary>
+        private static IntPtr Allocate(int size)
+        {
+            IntPtr p = Marshal.AllocHGlobal(size);
+            _allocated.Add(p);
+            return p;
         }
 
         private static unsafe sbyte* Ansi(string s)
