@@ -132,6 +132,16 @@ namespace ZalnoNo.Tests
             }
         }
 
+        [Fact]
+        public void PathBelowAFileIsItsPathInfo()
+        {
+            using (var server = new TestServer(Files(true, "allowPUT='true'")))
+            {
+                Assert.Equal(403, server.Send("PUT", "/hello.txt/more", "", "x").Status);
+                Assert.Equal(403, server.Send("MKCOL", "/hello.txt/more").Status);
+            }
+        }
+
         private static string Md5(string s)
         {
             using (MD5 md5 = MD5.Create())

@@ -489,7 +489,7 @@ namespace ZalnoNo.WebServer.Core
             filePath += segment;
             physicalPath = subdir;
           }
-          else if (File.Exists(subdir))
+          else if (File.Exists(subdir.TrimEnd('/')))
           {
             filePath += segment;
             physicalPath = subdir;
