@@ -51,7 +51,7 @@ namespace ZalnoNo.WebServer.Core
 
     public override string GetRemoteAddress ()
     {
-      return _connection.LocalIP;
+      return _connection.RemoteIP;
     }
 
     public override int GetRemotePort()
