@@ -79,6 +79,17 @@ namespace ZalnoNo.Tests
         }
 
         [Fact]
+        public void SubFolderAskedForWithoutItsSlashRedirectsToIt()
+        {
+            using (var server = new TestServer(Files()))
+            {
+                Response r = server.Send("GET", "/sub");
+                Assert.Equal(302, r.Status);
+                Assert.Equal("/sub/", r.Headers["Location"]);
+            }
+        }
+
+        [Fact]
         public void RedirectSentBeforeALocationIsFoundKeepsItsBody()
         {
             string maps = WithLocations(string.Format("<location virtualPath='/sub/' physicalPath='{0}'/>", Path.Combine(_dir, "sub")));

@@ -88,6 +88,11 @@ namespace ZalnoNo.WebServer.Core
         return;
       }
 
+      if (!filePath.EndsWith ("/")) {
+        Request.SendRedirect (filePath + "/");
+        return;
+      }
+
       foreach(string indexPage in location.IndexPages) {
         string indexPageTranslated = System.IO.Path.Combine(filePathTranslated, indexPage);
         if (System.IO.File.Exists (indexPageTranslated)) {
