@@ -250,7 +250,7 @@ namespace ZalnoNo.Tests
             using (var server = new TestServer(maps, ssl))
             {
                 var tls = new SslStream(new TcpClient("127.0.0.1", server.Port).GetStream(), false, (s, c, ch, e) => true);
-                tls.AuthenticateAsClient("localhost", null, SslProtocols.Tls, false);
+                tls.AuthenticateAsClient("localhost", null, SslProtocols.Tls12, false);
                 using (var c = new HttpConnection(tls))
                 {
                     Response r = c.Send("GET", "/sub/page.html");

@@ -82,7 +82,7 @@ internal sealed class Connection : MarshalByRefObject
 		this._stream = this._sslStream;
 		try {
 			this._sslStream.BeginAuthenticateAsServer(certificate, clientCertificateRequired, 
-								SslProtocols.Default, false, new AsyncCallback(this.OnAuthenticated), null);
+								SslProtocols.None, false, new AsyncCallback(this.OnAuthenticated), null);
 		}
 		catch {
 			this.Close();
