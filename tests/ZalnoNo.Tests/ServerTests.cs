@@ -8,6 +8,7 @@ using System.Security.Authentication;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 using ZalnoNo.Zip;
 
@@ -346,6 +347,46 @@ namespace ZalnoNo.Tests
         {
             using (Stream s = reader.Open(reader.Files[name]))
                 return new StreamReader(s, Encoding.ASCII).ReadToEnd();
+        }
+
+        [Fact]
+        public void ZipHandlerAnswersConcurrentRequestsEachWithItsEntry()
+        {
+            string zip = Path.Combine(_dir, "many.zip");
+            ZipWriter writer = new ZipWriter(zip);
+            for (int i = 0; i < 16; i++)
+                writer.Add(Encoding.ASCII.GetBytes(new string((char)('a' + i), 50000)), i + ".txt");
+            writer.Close();
+            string maps = WithLocations(string.Format("<location virtualPath='/zip/' physicalPath='{0}' handler='zip'/>", zip));
+            using (var server = new TestServer(maps))
+            {
+                string[] bodies = new string[16];
+                Thread[] threads = new Thread[16];
+                for (int i = 0; i < 16; i++)
+                {
+                    int n = i;
+                    threads[i] = new Thread(() => bodies[n] = server.Send("GET", "/zip/" + n + ".txt").Body);
+                    threads[i].Start();
+                }
+                for (int i = 0; i < 16; i++)
+                {
+                    threads[i].Join();
+                    Assert.Equal(new string((char)('a' + i), 50000), bodies[i]);
+                }
+            }
+        }
+
+        [Fact]
+        public void ZipEntryDated1980ReadsBackWithItsDate()
+        {
+            string zip = Path.Combine(_dir, "old.zip");
+            DateTime date = new DateTime(1980, 6, 15, 10, 20, 30);
+            ZipWriter writer = new ZipWriter(zip);
+            writer.Add(new MemoryStream(Encoding.ASCII.GetBytes("old")), "old.txt", date, FileAttributes.Normal);
+            writer.Close();
+            ZipReader reader = new ZipReader(zip);
+            Assert.Equal(date, reader.Files["old.txt"].FileTime);
+            reader.Close();
         }
 
         [Fact]

@@ -134,7 +134,7 @@ namespace ZalnoNo.Zip
 			{
 				DateTime time = FileTime;
 				int year = time.Year;
-				if (year > 1980) {
+				if (year >= 1980) {
 					year -= 1980;
 				} else if (year > 80) {
 					year -= 80;

@@ -105,6 +105,8 @@ namespace ZalnoNo.WebServer.Core
 			}
 
 			if (!Request.CanSkipIfModifiedSince (file.FileTime)) {
+				// Every request reads its entry through the one stream of _reader: one at a time.
+				lock (_reader)
 				using (Stream stm = _reader.Open (file)) {
 					StringDictionary mimeTypes = loc.MimeTypes;
 					if (mimeTypes != null) {
