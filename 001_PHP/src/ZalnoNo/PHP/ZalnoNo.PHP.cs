@@ -100,30 +100,30 @@ namespace ZalnoNo.PHP
             Module1.tsrm_startup(1, 1, 0, null);
             Module1.ts_resource_ex(0, null);
 
-            _sapiModule = (_sapi_module_struct*)Allocate(sizeof(_sapi_module_struct));
-            _sapiModule->name = Ansi(ServerApi);
-            _sapiModule->pretty_name = Ansi(ServerApi);
-            _sapiModule->ub_write = Callback(new UbWriteFunc(OnWrite));
-            _sapiModule->flush = Callback(new FlushFunc(Module1.FlushOutput));
-            _sapiModule->send_headers = Callback(new SendHeadersFunc(OnSendHeaders));
-            _sapiModule->send_header = Callback(new SendHeaderFunc(OnSendHeader));
-            _sapiModule->read_post = Callback(new ReadPostFunc(OnReadPost));
-            _sapiModule->read_cookies = Callback(new ReadCookiesFunc(OnReadCookies));
-            _sapiModule->register_server_variables = Callback(new RegisterVariablesFunc(OnRegisterVariables));
-            _sapiModule->log_message = Callback(new LogMessageFunc(OnLogMessage));
-            _sapiModule->php_ini_path_override = Ansi(PHPIniPathOverride);
-            Module1.sapi_startup(_sapiModule);
+            _sapi_module_struct* sapiModule = (_sapi_module_struct*)Allocate(sizeof(_sapi_module_struct));
+            sapiModule->name = Ansi(ServerApi);
+            sapiModule->pretty_name = Ansi(ServerApi);
+            sapiModule->ub_write = Callback(new UbWriteFunc(OnWrite));
+            sapiModule->flush = Callback(new FlushFunc(Module1.FlushOutput));
+            sapiModule->send_headers = Callback(new SendHeadersFunc(OnSendHeaders));
+            sapiModule->send_header = Callback(new SendHeaderFunc(OnSendHeader));
+            sapiModule->read_post = Callback(new ReadPostFunc(OnReadPost));
+            sapiModule->read_cookies = Callback(new ReadCookiesFunc(OnReadCookies));
+            sapiModule->register_server_variables = Callback(new RegisterVariablesFunc(OnRegisterVariables));
+            sapiModule->log_message = Callback(new LogMessageFunc(OnLogMessage));
+            sapiModule->php_ini_path_override = Ansi(PHPIniPathOverride);
+            Module1.sapi_startup(sapiModule);
 
-            _moduleEntry = (_zend_module_entry*)Allocate(sizeof(_zend_module_entry));
-            _moduleEntry->name = Ansi(ServerApi);
-            _moduleEntry->version = Ansi(HostingVersion);
-            _moduleEntry->globals_size = sizeof(_zend_pws_globals);
-            _moduleEntry->globals_ctor = Callback(new GlobalsFunc(Module1.InitGlobals));
-            _moduleEntry->globals_dtor = Callback(new GlobalsFunc(Module1.DestroyGlobals));
-            _moduleEntry->module_shutdown_func = Callback(new ModuleShutdownFunc(Module1.ModuleShutdown));
-            _moduleEntry->request_startup_func = Callback(new RequestFunc(Module1.ActivateRequest));
-            _moduleEntry->request_shutdown_func = Callback(new RequestFunc(Module1.DeactivateRequest));
-            if (Module1.php_module_startup(_sapiModule, _moduleEntry, 1) != 0)
+            _zend_module_entry* moduleEntry = (_zend_module_entry*)Allocate(sizeof(_zend_module_entry));
+            moduleEntry->name = Ansi(ServerApi);
+            moduleEntry->version = Ansi(HostingVersion);
+            moduleEntry->globals_size = sizeof(_zend_pws_globals);
+            moduleEntry->globals_ctor = Callback(new GlobalsFunc(Module1.InitGlobals));
+            moduleEntry->globals_dtor = Callback(new GlobalsFunc(Module1.DestroyGlobals));
+            moduleEntry->module_shutdown_func = Callback(new ModuleShutdownFunc(Module1.ModuleShutdown));
+            moduleEntry->request_startup_func = Callback(new RequestFunc(Module1.ActivateRequest));
+            moduleEntry->request_shutdown_func = Callback(new RequestFunc(Module1.DeactivateRequest));
+            if (Module1.php_module_startup(sapiModule, moduleEntry, 1) != 0)
                 throw new InvalidOperationException("php_module_startup failed");
         }
 
@@ -285,8 +285,6 @@ namespace ZalnoNo.PHP
         [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
         private unsafe delegate int RequestFunc(void*** tsrm_ls);
 
-        private static unsafe _sapi_module_struct* _sapiModule;
-        private static unsafe _zend_module_entry* _moduleEntry;
         private static System.Collections.Generic.List<IntPtr> _allocated = new System.Collections.Generic.List<IntPtr>();
         private static System.Collections.Generic.List<Delegate> _callbacks = new System.Collections.Generic.List<Delegate>();
 
