@@ -48,6 +48,9 @@ namespace ZalnoNo.Tests
                 Assert.Contains("Index of /", folder.Body);
                 Assert.Contains("<a href=\"hello.txt\">hello.txt</a>", folder.Body);
                 Assert.Contains("<a href=\"sub/\">sub</a>", folder.Body);
+
+                Directory.CreateDirectory(Path.Combine(_dir, "a&b"));
+                Assert.Contains("<h2>Index of /a&amp;b/</h2>", server.Send("GET", "/a%26b/").Body);
             }
         }
 
@@ -126,6 +129,10 @@ namespace ZalnoNo.Tests
                 Assert.Contains("<D:href>/col/</D:href>", deep.Body);
                 Assert.DoesNotContain("page.html", deep.Body);
 
+                File.WriteAllText(Path.Combine(_dir, "R&D.txt"), "x");
+                new System.Xml.XmlDocument().LoadXml(server.Send("PROPFIND", "/", "Depth: 1\r\n").Body);
+                Assert.Contains("<D:href>/sub/page.html</D:href>", server.Send("PROPFIND", "/sub", "Depth: 1\r\n").Body);
+
                 Assert.Equal(200, server.Send("DELETE", "/new.txt").Status);
                 Assert.False(File.Exists(Path.Combine(_dir, "new.txt")));
                 Assert.Equal(404, server.Send("DELETE", "/new.txt").Status);
@@ -165,10 +172,10 @@ namespace ZalnoNo.Tests
             string header = challenge.Headers["WWW-Authenticate"];
             string realm = Regex.Match(header, "realm=\"([^\"]*)\"").Groups[1].Value;
             string nonce = Regex.Match(header, "nonce=\"([^\"]*)\"").Groups[1].Value;
-            string ha1 = Md5(user + ":" + realm + ":" + password), ha2 = Md5("GET:" + uri);
-            string response = Md5(ha1 + ":" + nonce + ":00000001:c0ffee:auth:" + ha2);
-            return string.Format("Authorization: Digest username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", uri=\"{3}\", qop=auth, nc=00000001, cnonce=\"c0ffee\", response=\"{4}\"\r\n",
-                user, realm, nonce, uri, response);
+            string ha1 = Md5(user + ":" + realm + ":" + password), ha2 = Md5("GET:" + uri), cnonce = Guid.NewGuid().ToString("N");
+            string response = Md5(ha1 + ":" + nonce + ":00000001:" + cnonce + ":auth:" + ha2);
+            return string.Format("Authorization: Digest username=\"{0}\", realm=\"{1}\", nonce=\"{2}\", uri=\"{3}\", qop=auth, nc=00000001, cnonce=\"{5}\", response=\"{4}\"\r\n",
+                user, realm, nonce, uri, response, cnonce);
         }
 
         [Fact]
@@ -182,9 +189,11 @@ namespace ZalnoNo.Tests
                 Assert.Equal(401, challenge.Status);
                 Assert.StartsWith("Digest realm=\"/sub/\"", challenge.Headers["WWW-Authenticate"]);
 
-                Response ok = server.Send("GET", "/sub/page.html", Digest(challenge, "alice", "secret", "/sub/page.html"));
+                string authorization = Digest(challenge, "alice", "secret", "/sub/page.html");
+                Response ok = server.Send("GET", "/sub/page.html", authorization);
                 Assert.Equal(200, ok.Status);
                 Assert.Equal("<p>page</p>", ok.Body);
+                Assert.Equal(401, server.Send("GET", "/sub/page.html", authorization).Status);
 
                 Assert.Equal(401, server.Send("GET", "/sub/page.html", Digest(challenge, "alice", "wrong", "/sub/page.html")).Status);
                 Assert.Equal(401, server.Send("GET", "/sub/page.html", Digest(challenge, "bob", "pw", "/sub/page.html")).Status);
@@ -298,10 +307,15 @@ namespace ZalnoNo.Tests
             string zip = Path.Combine(_dir, "site.zip");
             ZipWriter writer = new ZipWriter(zip);
             writer.AddDirectory("docs", DateTime.Now);
+            writer.AddDirectory("a&b", DateTime.Now);
             writer.Add(Encoding.ASCII.GetBytes("zipped page"), "docs/page.html");
             writer.Add(Encoding.ASCII.GetBytes("zipped hello"), "hello.txt");
             writer.Close();
-            string maps = WithLocations(string.Format("<location virtualPath='/zip/' physicalPath='{0}' handler='zip'/>", zip));
+            string indexed = Path.Combine(_dir, "indexed.zip");
+            writer = new ZipWriter(indexed);
+            writer.Add(Encoding.ASCII.GetBytes("zipped index"), "index.html");
+            writer.Close();
+            string maps = WithLocations(string.Format("<location virtualPath='/zip/' physicalPath='{0}' handler='zip'/><location virtualPath='/indexed/' physicalPath='{1}' handler='zip'/>", zip, indexed));
             using (var server = new TestServer(maps))
             {
                 Response file = server.Send("GET", "/zip/docs/page.html");
@@ -314,6 +328,8 @@ namespace ZalnoNo.Tests
                 Assert.Contains("<a href=\"page.html\">page.html</a>", folder.Body);
                 Assert.Contains("<a href=\"docs/\">docs/</a>", server.Send("GET", "/zip/").Body);
                 Assert.Equal(404, server.Send("GET", "/zip/missing.txt").Status);
+                Assert.Contains("<h2>Index of /zip/a&amp;b/</h2>", server.Send("GET", "/zip/a%26b/").Body);
+                Assert.Equal("/indexed/index.html", server.Send("GET", "/indexed/").Headers["Location"]);
             }
         }
 
@@ -341,6 +357,38 @@ namespace ZalnoNo.Tests
             reader.Password = "pw";
             Assert.Equal(text, ReadEntry(reader, "secret.txt"));
             reader.Close();
+        }
+
+        [Fact]
+        public void ZipEntriesWithDataDescriptorsAndUtf8NamesReadBack()
+        {
+            string zip = Path.Combine(_dir, "streamed.zip");
+            string text = string.Join(" ", new string[200]).Replace(" ", "streamed ");
+            using (FileStream file = File.Create(zip))
+            using (var archive = new System.IO.Compression.ZipArchive(new UnseekableStream(file), System.IO.Compression.ZipArchiveMode.Create))
+            using (var entry = new StreamWriter(archive.CreateEntry("café.txt").Open()))
+                entry.Write(text);
+            ZipReader reader = new ZipReader(zip);
+            Assert.Equal(ZipFlags.HasDataDescriptor, reader.Files["café.txt"].Flags & ZipFlags.HasDataDescriptor);
+            Assert.Equal(text, ReadEntry(reader, "café.txt"));
+            reader.Close();
+        }
+
+        /// <summary>A stream that can't seek, so a writer has to use data descriptors.</summary>
+        private sealed class UnseekableStream : Stream
+        {
+            private readonly Stream _inner;
+            public UnseekableStream(Stream inner) { _inner = inner; }
+            public override bool CanRead { get { return false; } }
+            public override bool CanSeek { get { return false; } }
+            public override bool CanWrite { get { return true; } }
+            public override long Length { get { throw new NotSupportedException(); } }
+            public override long Position { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+            public override void Flush() { _inner.Flush(); }
+            public override int Read(byte[] buffer, int offset, int count) { throw new NotSupportedException(); }
+            public override long Seek(long offset, SeekOrigin origin) { throw new NotSupportedException(); }
+            public override void SetLength(long value) { throw new NotSupportedException(); }
+            public override void Write(byte[] buffer, int offset, int count) { _inner.Write(buffer, offset, count); }
         }
 
         private static string ReadEntry(ZipReader reader, string name)
@@ -392,9 +440,14 @@ namespace ZalnoNo.Tests
         [Fact]
         public void ProxyForwardsToAnotherLocationOfTheSameServer()
         {
-            string maps = WithLocations("<location virtualPath='/proxy/' handler='proxy' prefix='http://127.0.0.1:{port}/sub/'/>");
+            File.WriteAllText(Path.Combine(_dir, "a+b.txt"), "plus");
+            File.WriteAllText(Path.Combine(_dir, "accept.php"), "<?php echo $_SERVER['HTTP_ACCEPT'];");
+            string maps = WithLocations(string.Format("<location virtualPath='/proxy/' handler='proxy' prefix='http://127.0.0.1:{{port}}/sub/'/><location virtualPath='/fetch' handler='proxy'/><location virtualPath='/php/' physicalPath='{0}' handler='php'/>", _dir));
             using (var server = new TestServer(maps))
             {
+                Assert.Equal("plus", server.Send("GET", "/fetch?url=http%3A%2F%2F127.0.0.1%3A" + server.Port + "%2Fa%2Bb.txt").Body);
+                Assert.Equal("application/rdf+xml", server.Send("GET", "/fetch?force=RDF&url=http://127.0.0.1:" + server.Port + "/php/accept.php").Body);
+
                 Response r = server.Send("GET", "/proxy/page.html");
                 Assert.Equal(200, r.Status);
                 Assert.Equal("<p>page</p>", r.Body);
@@ -434,6 +487,8 @@ namespace ZalnoNo.Tests
                     Assert.Contains("Bad Request", bad.Body);
                     Assert.Equal("close", bad.Headers["Connection"]);
                 }
+                using (HttpConnection c = server.Connect())
+                    Assert.Equal(400, c.SendRaw("GET /hello.txt HTTP/1.1\r\nHost: localhost\r\nNoColon\r\n\r\n").Status);
             }
         }
 

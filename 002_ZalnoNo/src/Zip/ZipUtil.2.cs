@@ -369,8 +369,14 @@ public class ZipWriter
 	public void Add(string path, string zipName)
 	{
 		FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
-		Add(stream, zipName, File.GetLastWriteTime(path), File.GetAttributes(path));
-		stream.Close();
+		try
+		{
+			Add(stream, zipName, File.GetLastWriteTime(path), File.GetAttributes(path));
+		}
+		finally
+		{
+			stream.Close();
+		}
 	}
 
 	public void Add(byte[] content, string zipName)
@@ -533,6 +539,7 @@ public class ZipWriter
 			_directory.Write(this);
 
 			_stream.Close();
+			try { File.Delete(_tempFileName); } catch { }
 		}
 	}
 }
@@ -552,7 +559,16 @@ public class ZipReader
 
 	public ZipReader(string fileName)
 	{
-		Initialize(new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read));
+		FileStream stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
+		try
+		{
+			Initialize(stream);
+		}
+		catch
+		{
+			stream.Close();
+			throw;
+		}
 	}
 
 	private void Initialize(Stream stream)
@@ -725,6 +741,15 @@ public class ZipReader
 			reader.Position = _zipFile.Position;
 			_zipFile.ReadLocalFileHeader(reader);
 
+			// With a data descriptor the local header's sizes are zero: they are taken from the
+			// central directory.
+			if ((_zipFile.Flags & ZipFlags.HasDataDescriptor) != 0)
+			{
+				ZipFile central = reader.Files[_zipFile.FileName];
+				_zipFile.CompressedSize = central.CompressedSize;
+				_zipFile.UncompressedSize = central.UncompressedSize;
+			}
+
 			_position = 0;
 			_remain = (Deflated ? _zipFile.CompressedSize : _zipFile.UncompressedSize);
 			_crc = 0;
@@ -734,6 +759,9 @@ public class ZipReader
 				byte[] encryptionHeader = new byte[12];
 
 				_reader.Read(encryptionHeader, encryptionHeader.Length);
+				// The compressed size counts the encryption header, which is read here.
+				if (Deflated)
+					_remain -= encryptionHeader.Length;
 
 				_crypter = new ZipCrypter(_reader.Password);
 

@@ -82,7 +82,7 @@ namespace ZalnoNo.Zip
 			if (bytes == null) {
 				return String.Empty;
 			}
-			return Encoding.ASCII.GetString (bytes);
+			return Encoding.UTF8.GetString (bytes);
 		}
 	}
 }

@@ -197,6 +197,10 @@ namespace ZalnoNo.Zip
 		{
 			if ((Flags & ZipFlags.HasDataDescriptor) != 0) {
 				Crc = reader.Read32 ();
+				// The descriptor may begin with its own signature.
+				if (Crc == 0x08074B50) {
+					Crc = reader.Read32 ();
+				}
 				CompressedSize = reader.Read32 ();
 				UncompressedSize = reader.Read32 ();
 			}

@@ -14,6 +14,8 @@ namespace ZalnoNo.WebServer.Core
     private string _serverKey;
     private Regex _authDigestRE;
     private string _opaque;
+    private Hashtable _taken;
+    private long _takenWindow;
 
     [Serializable]
     public class Credential
@@ -78,6 +80,7 @@ namespace ZalnoNo.WebServer.Core
     public Authenticator()
     {
       _users = new Hashtable();
+      _taken = new Hashtable();
       InitDigestAuth();
     }
 
@@ -127,15 +130,23 @@ namespace ZalnoNo.WebServer.Core
         return MD5Hash(md5, "{0}:{1}:{2}:{3}:{4}:{5}", hA1, Nonce, NonceCount, CNonce, Qop, hA2);
     }
 
+    // A nonce lasts for a window of ten minutes; after it a client is told that its nonce is stale.
+
+    private static long NonceWindow()
+    {
+      return DateTime.UtcNow.Ticks / (10 * TimeSpan.TicksPerMinute);
+    }
+
     private string GetNonce(RequestData Request)
     {
-      string nonce = Request.Connection.GetProperty("nonce") as string;
+      long window = NonceWindow();
+      string nonce = Request.Connection.GetProperty("nonce" + window) as string;
 
       if (nonce == null)
       {
         MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-        nonce = MD5Hash(md5, "{0}:{1}", Request.Connection.RemoteIP.ToString(), _serverKey);
-        Request.Connection.SetProperty("nonce", nonce);
+        nonce = MD5Hash(md5, "{0}:{1}:{2}", Request.Connection.RemoteIP.ToString(), _serverKey, window);
+        Request.Connection.SetProperty("nonce" + window, nonce);
       }
 
       return nonce;
@@ -190,6 +201,25 @@ namespace ZalnoNo.WebServer.Core
       {
         wwwAuthenticate += ", stale=\"true\"";
         return false;
+      }
+
+      // Each nonce count and client nonce is taken once, so a request sent again is refused.
+
+      if (dict["qop"] != null)
+      {
+        lock (_taken)
+        {
+          if (_takenWindow != NonceWindow())
+          {
+            _taken.Clear();
+            _takenWindow = NonceWindow();
+          }
+
+          string key = String.Format("{0}:{1}:{2}", nonce, dict["nc"], dict["cnonce"]);
+          if (_taken.ContainsKey(key))
+            return false;
+          _taken[key] = true;
+        }
       }
 
       return true;

@@ -117,7 +117,7 @@ namespace ZalnoNo.WebServer.Core
         return;
       }
 
-      string uri = Uri.UnescapeDataString(Request.Uri.AbsolutePath);
+      string uri = WebUtility.HtmlEncode (Uri.UnescapeDataString(Request.Uri.AbsolutePath));
       StringBuilder output = new StringBuilder();
 
       UI.BuildPageHeader(output, "Index of " + uri);
@@ -175,19 +175,23 @@ namespace ZalnoNo.WebServer.Core
       string FilePathTranslated = Request.FilePathTranslated;
       Directory.CreateDirectory (Path.GetDirectoryName (FilePathTranslated));
       FileStream fs = new FileStream (FilePathTranslated, FileMode.Create, FileAccess.Write, FileShare.Read);
-      int left = contentLength;
-      if (left > 0) {
-        while (left > 0) {
-          byte[] data = new byte[left];
-          int wasRead = Request.Read (data, 0, left);
-          if (wasRead == 0) {
-            break;
+      try {
+        int left = contentLength;
+        if (left > 0) {
+          while (left > 0) {
+            byte[] data = new byte[left];
+            int wasRead = Request.Read (data, 0, left);
+            if (wasRead == 0) {
+              break;
+            }
+            left -= wasRead;
+            fs.Write (data, 0, wasRead);
           }
-          left -= wasRead;
-          fs.Write (data, 0, wasRead);
         }
       }
-      fs.Close();
+      finally {
+        fs.Close();
+      }
       Request.SendHeaders ();
     }
 
@@ -239,7 +243,9 @@ namespace ZalnoNo.WebServer.Core
         return new XmlDocument ();
       }
       byte[] data = new byte[Request.ContentLength];
-      Request.Read (data, 0, (int)Request.ContentLength);
+      for (int n = 0, read = 1; n < data.Length && read > 0; n += read) {
+        read = Request.Read (data, n, data.Length - n);
+      }
       MemoryStream mem = new MemoryStream (data, false);
       XmlReaderSettings settings = new XmlReaderSettings ();
       settings.XmlResolver  = null;
@@ -252,12 +258,12 @@ namespace ZalnoNo.WebServer.Core
 
     void SendFileInfo (RequestData.ChunkedStream stream, string url, FileInfo fi)
     {
-      stream.Write ("<D:response><D:href>{0}</D:href>", url);
+      stream.Write ("<D:response><D:href>{0}</D:href>", WebUtility.HtmlEncode (url));
       stream.Write ("<D:propstat><D:prop>");
       stream.Write ("<D:creationdate>{0}</D:creationdate>", fi.CreationTime.ToString ("s", System.Globalization.DateTimeFormatInfo.InvariantInfo));
       stream.Write ("<D:getcontentlength>{0}</D:getcontentlength>", fi.Length);
       stream.Write ("<D:resourcetype/>");
-      stream.Write ("<D:displayname>{0}</D:displayname>", fi.Name);
+      stream.Write ("<D:displayname>{0}</D:displayname>", WebUtility.HtmlEncode (fi.Name));
       stream.Write ("<D:getetag/>");
       stream.Write ("<D:getlastmodified>{0}</D:getlastmodified>", fi.LastWriteTimeUtc.ToString ("r", System.Globalization.DateTimeFormatInfo.InvariantInfo));
       stream.Write ("<D:supportedlock/>");
@@ -269,12 +275,12 @@ namespace ZalnoNo.WebServer.Core
 
     void SendDirInfo (RequestData.ChunkedStream stream, string url, string name, DirectoryInfo di)
     {
-      stream.Write ("<D:response><D:href>{0}</D:href>", url);
+      stream.Write ("<D:response><D:href>{0}</D:href>", WebUtility.HtmlEncode (url));
       stream.Write ("<D:propstat><D:prop>");
       stream.Write ("<D:creationdate>{0}</D:creationdate>", di.CreationTime.ToString ("s", System.Globalization.DateTimeFormatInfo.InvariantInfo));
       stream.Write ("<D:getcontentlength>0</D:getcontentlength>");
       stream.Write ("<D:resourcetype><D:collection/></D:resourcetype>");
-      stream.Write ("<D:displayname>{0}</D:displayname>", name);
+      stream.Write ("<D:displayname>{0}</D:displayname>", WebUtility.HtmlEncode (name));
       stream.Write ("<D:getetag/>");
       stream.Write ("<D:getlastmodified>{0}</D:getlastmodified>", di.LastWriteTimeUtc.ToString ("r", System.Globalization.DateTimeFormatInfo.InvariantInfo));
       stream.Write ("<D:supportedlock/>");
@@ -346,6 +352,9 @@ namespace ZalnoNo.WebServer.Core
         }
 
         DirectoryInfo di = new DirectoryInfo (Request.FilePathTranslated);
+        if (!filePath.EndsWith ("/")) {
+          filePath += "/";
+        }
         Request.StatusCode = 207;
         Request.SetHeader (HttpResponseHeader.ContentType, "text/xml; charset=\"utf-8\"");
 

@@ -523,7 +523,7 @@ namespace ZalnoNo.WebServer.Core
         filePath = filePath.Substring(0, filePath.Length - 1);
 
         if (physicalPath != null)
-          physicalPath = physicalPath.Substring(0, physicalPath.Length - 1);
+          physicalPath = physicalPath.TrimEnd('/');
       }
 
       if (physicalPath != null)

@@ -30,7 +30,7 @@ namespace ZalnoNo.WebServer.Core
 				if (arg.Length == 1) {
 					hash[arg[0]] = "";
 				} else {
-					hash[arg[0]] = Uri.UnescapeDataString (arg[1]).Replace ('+', ' ');
+					hash[arg[0]] = Uri.UnescapeDataString (arg[1].Replace ('+', ' '));
 				}
 			}
 
@@ -129,7 +129,7 @@ namespace ZalnoNo.WebServer.Core
 				}
 
 				if (force) {
-					remote.Accept = "application/rdf.xml";
+					remote.Accept = "application/rdf+xml";
 				}
 
 				int content_length = (int)Request.ContentLength;

@@ -112,7 +112,12 @@ namespace ZalnoNo.WebServer.Core {
                 if (line.Length == 0) {
                     break;
                 }
-                _requestHeaders.Add (line);
+                try {
+                    _requestHeaders.Add (line);
+                }
+                catch {
+                    return false;
+                }
             }
 
             _verb = parts[0].ToUpper();
@@ -164,8 +169,8 @@ namespace ZalnoNo.WebServer.Core {
 
             // The body starts after the first blank line. A CR LF CR LF ending matches at its
             // first LF and skips three bytes, and a bare LF LF ending skips two. The loop stops at
-            // limit - 3 so that buf[i + 2] stays inside the written part of the buffer.
-            for (int i = 0; i < limit - 3; i++) {
+            // limit - 2 so that buf[i + 2] stays inside the written part of the buffer.
+            for (int i = 0; i < limit - 2; i++) {
                 if (buf[i] == 10 /*LF*/) {
                     if (buf[i + 1] == 13 /*CR*/ && buf[i + 2] == 10 /*LF*/) {
                         _headerStream.Position = i + 3;

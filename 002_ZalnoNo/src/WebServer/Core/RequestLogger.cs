@@ -118,9 +118,7 @@ namespace ZalnoNo.WebServer.Core
 
       lock (this)
       {
-        TimeSpan span = now - _logStamp;
-
-        if (span.Days >= 1)
+        if (now.Date != _logStamp.Date)
         {
           Stop();
           Start();

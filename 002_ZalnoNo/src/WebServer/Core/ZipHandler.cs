@@ -64,6 +64,7 @@ namespace ZalnoNo.WebServer.Core
 				// Give me the root dir
 				if (fileName == "/") {
 					root = true;
+					fileName = "";
 				} else {
 					Request.SendError (Err.NOT_FOUND);
 					return;
@@ -88,8 +89,8 @@ namespace ZalnoNo.WebServer.Core
 				}
 
 				StringBuilder sb = new StringBuilder ();
-				UI.BuildPageHeader (sb, "Index of " + uriPath);
-				sb.AppendFormat ("    <h2>Index of {0}</h2>\r\n    <hr size=1/>\r\n    <pre>\r\n", uriPath);
+				UI.BuildPageHeader (sb, "Index of " + WebUtility.HtmlEncode (uriPath));
+				sb.AppendFormat ("    <h2>Index of {0}</h2>\r\n    <hr size=1/>\r\n    <pre>\r\n", WebUtility.HtmlEncode (uriPath));
 
 				if (!root) {
 					sb.AppendFormat ("{0,37}<A href=\"..\">..</A>\r\n", "");
