@@ -77,17 +77,18 @@ namespace ZalnoNo.XmlaProvider
             string connString = config.ConnectString;
             
             // UID is appended only when the configured connect string lacks one, so a UID written
-            // into the configuration always wins over the client's login name.
+            // into the configuration always wins over the client's login name. Values are quoted
+            // as ODBC quotes them: in braces, with any closing brace doubled.
             if (config.StuffUID == true && connString.Contains(";UID=")==false)
             {
-                connString += String.Format(";UID={0}", userName);
+                connString += String.Format(";UID={{{0}}}", userName.Replace("}", "}}"));
             }
             
             // As with UID, a PWD already present in the connect string is kept and the client's
             // password is not added.
             if (config.StuffPWD == true && connString.Contains(";PWD=")==false)
             {
-                connString += String.Format(";PWD={0}", password);
+                connString += String.Format(";PWD={{{0}}}", password.Replace("}", "}}"));
             }
             
             _maxRows = config.MaxRows;
@@ -151,14 +152,23 @@ namespace ZalnoNo.XmlaProvider
             }
             else if (_dbConnection != null)
             {
-                // Unlike the discover handlers, this SQL path does not lock the connection.
-                Cursor cursor = _dbConnection.CreateCursor();
-                cursor.OpenSQL(e.Statement);
-                // The row limit is set after OpenSQL and before Fetch, which is when it must be in
-                // effect.
-                cursor.MaxRows = _maxRows;
-                e.DataTable = cursor.Fetch();
-                cursor.Dispose();
+                // Like the discover handlers, this SQL path locks the connection.
+                lock (_dbConnection)
+                {
+                    Cursor cursor = _dbConnection.CreateCursor();
+                    try
+                    {
+                        cursor.OpenSQL(e.Statement);
+                        // The row limit is set after OpenSQL and before Fetch, which is when it must
+                        // be in effect.
+                        cursor.MaxRows = _maxRows;
+                        e.DataTable = cursor.Fetch();
+                    }
+                    finally
+                    {
+                        cursor.Dispose();
+                    }
+                }
             }
             
         }
@@ -257,9 +267,9 @@ namespace ZalnoNo.XmlaProvider
             if (pkCatalog == null && e.Properties != null && !_catalogHack)
                 pkCatalog = e.Properties.Catalog;
 
+            Cursor cursor = null;
             try
             {
-                Cursor cursor;
                 lock (_dbConnection)
                 {
                     cursor = _dbConnection.CreateCursor();
@@ -294,6 +304,9 @@ namespace ZalnoNo.XmlaProvider
             catch(ODBCException)
             {
                 // A driver error yields a null rowset instead of an exception.
+                if (cursor != null)
+                    lock (_dbConnection)
+                        cursor.Dispose();
                 e.DataTable = null;
                 return;
             }
@@ -328,9 +341,9 @@ namespace ZalnoNo.XmlaProvider
             if (catalog == null && e.Properties != null && !_catalogHack)
                 catalog = e.Properties.Catalog;
 
+            Cursor cursor = null;
             try
             {
-                Cursor cursor;
                 lock (_dbConnection)
                 {
                     cursor = _dbConnection.CreateCursor();
@@ -360,6 +373,9 @@ namespace ZalnoNo.XmlaProvider
             catch (ODBCException)
             {
                 // A driver error yields a null rowset instead of an exception.
+                if (cursor != null)
+                    lock (_dbConnection)
+                        cursor.Dispose();
                 e.DataTable = null;
                 return;
             }

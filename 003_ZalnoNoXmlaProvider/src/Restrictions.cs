@@ -27,7 +27,11 @@ namespace ZalnoNo.XmlaProvider
 			{
 				reader.ReadStartElement("Restrictions", urnxmla);
 
-				if (reader.IsStartElement("RestrictionList"))
+				if (reader.IsStartElement("RestrictionList") && reader.IsEmptyElement)
+				{
+					reader.Skip();
+				}
+				else if (reader.IsStartElement("RestrictionList"))
 				{
 					reader.ReadStartElement();
 					while (reader.IsStartElement())
@@ -36,6 +40,12 @@ namespace ZalnoNo.XmlaProvider
 						// The indexer creates an empty list on first use, so a name seen twice
 						// merges into one list.
 						StringCollection values = this[name];
+						// An empty element is one empty value, as an element with no text is.
+						if (reader.IsEmptyElement)
+						{
+							values.Add(reader.ReadElementString());
+							continue;
+						}
 						reader.ReadStartElement();
 						if (reader.IsStartElement("Value"))
 						{
@@ -61,6 +71,10 @@ namespace ZalnoNo.XmlaProvider
 				}
 
 				reader.ReadEndElement();
+			}
+			else
+			{
+				reader.Skip();
 			}
 		}
 		/// <summary>
@@ -161,17 +175,24 @@ namespace ZalnoNo.XmlaProvider
 		}
 
 		/// <summary>
-		/// Dictionary operations work on keys, so these receive the value collection as the key
-		/// argument.
+		/// Dictionary operations work on keys, so these look up the name that holds the value
+		/// collection.
 		/// </summary>
 		public void Remove(StringCollection value)
 		{
-			Dictionary.Remove(value);
+			foreach (DictionaryEntry entry in Dictionary)
+			{
+				if (entry.Value == value)
+				{
+					Dictionary.Remove(entry.Key);
+					return;
+				}
+			}
 		}
 
 		public bool Contains(StringCollection value)
 		{
-			return Dictionary.Contains(value);
+			return InnerHashtable.ContainsValue(value);
 		}
 
 		public ICollection Keys

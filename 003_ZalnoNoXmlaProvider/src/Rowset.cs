@@ -53,6 +53,7 @@ namespace ZalnoNo.XmlaProvider
             reader.Read(); // reads xmlns attribute
             XmlSchema schema;
             String urn = reader.NamespaceURI;
+            bool empty = reader.IsEmptyElement;
 
             reader.ReadStartElement("root");
             if (urn == urnxmla + ":rowset")
@@ -146,6 +147,14 @@ namespace ZalnoNo.XmlaProvider
                             {
                                 value = System.Xml.XmlConvert.ToSByte(sval);
                             }
+                            else if (col.DataType == typeof(long))
+                            {
+                                value = System.Xml.XmlConvert.ToInt64(sval);
+                            }
+                            else if (col.DataType == typeof(DateTime))
+                            {
+                                value = System.Xml.XmlConvert.ToDateTime(sval, XmlDateTimeSerializationMode.RoundtripKind);
+                            }
                             else if (col.DataType == typeof(byte[]))
                             {
                                 // A type not listed here, such as object from an "any" schema
@@ -170,11 +179,14 @@ namespace ZalnoNo.XmlaProvider
             else if (urn == urnxmla + ":empty")
             {
                 _table = null;
-                reader.Skip();
+                if (!empty)
+                {
+                    reader.Skip();
+                }
             }
             else
             {
-                throw new XmlException(String.Format("XMLA root type '{0}' unexpected",reader.NamespaceURI));
+                throw new XmlException(String.Format("XMLA root type '{0}' unexpected",urn));
             }
             reader.ReadEndElement(); // eat final element
         }
@@ -366,6 +378,14 @@ namespace ZalnoNo.XmlaProvider
 				{
 					xsdType = "base64Binary";
 				}
+				else if (clrType == typeof(long))
+				{
+					xsdType = "long";
+				}
+				else if (clrType == typeof(DateTime))
+				{
+					xsdType = "dateTime";
+				}
 				else
 				{
 					xsdType = "any";
@@ -438,6 +458,14 @@ namespace ZalnoNo.XmlaProvider
 			else if (typeLabel == "base64Binary")
 			{
 				return typeof(byte[]);
+			}
+			else if (typeLabel == "long")
+			{
+				return typeof(long);
+			}
+			else if (typeLabel == "dateTime")
+			{
+				return typeof(DateTime);
 			}
 			else if (typeLabel == "any")
 			{

@@ -126,6 +126,11 @@ namespace ZalnoNo.Tests
             Assert.Equal(typeof(int), rows.Columns["id"].DataType);
 
             Assert.Equal(new[] { "customers", "orders" }, Column(Execute("*DBSCHEMA_TABLES"), "TABLE_NAME").OrderBy(n => n));
+
+            Execute("CREATE TABLE codes (code VARCHAR(2))");
+            Execute("INSERT INTO codes VALUES ('ab'), ('long')");
+            try { Assert.Equal(new[] { "ab", "lo" }, Column(Execute("SELECT code FROM codes"), "code")); }
+            finally { Execute("DROP TABLE codes"); }
         }
 
         [Fact]
@@ -145,19 +150,38 @@ namespace ZalnoNo.Tests
             table.Columns.Add("name", typeof(string));
             table.Columns.Add("count", typeof(int));
             table.Columns.Add("odd name", typeof(double));
-            table.Rows.Add("a", 1, 1.5);
-            table.Rows.Add("", DBNull.Value, DBNull.Value);
+            table.Columns.Add("big", typeof(long));
+            table.Columns.Add("when", typeof(DateTime));
+            DateTime when = new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Local);
+            table.Rows.Add("a", 1, 1.5, 5000000000L, when);
+            table.Rows.Add("", DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value);
             DataTable back = RoundTrip(new Rowset(table)).DataTable;
-            Assert.Equal(new[] { typeof(string), typeof(int), typeof(double) }, back.Columns.Cast<DataColumn>().Select(c => c.DataType));
-            Assert.Equal(new object[] { "a", 1, 1.5 }, back.Rows[0].ItemArray);
-            Assert.Equal(new object[] { "", DBNull.Value, DBNull.Value }, back.Rows[1].ItemArray);
+            Assert.Equal(new[] { typeof(string), typeof(int), typeof(double), typeof(long), typeof(DateTime) }, back.Columns.Cast<DataColumn>().Select(c => c.DataType));
+            Assert.Equal(new object[] { "a", 1, 1.5, 5000000000L, when }, back.Rows[0].ItemArray);
+            Assert.Equal(new object[] { "", DBNull.Value, DBNull.Value, DBNull.Value, DBNull.Value }, back.Rows[1].ItemArray);
             Assert.Null(RoundTrip(new Rowset()).DataTable);
+            Assert.Null(Read<Rowset>("<Rowset xmlns='urn:schemas-microsoft-com:xml-analysis'><root xmlns='urn:schemas-microsoft-com:xml-analysis:empty'/></Rowset>").DataTable);
 
             Restrictions restrictions = Restrict("TABLE_NAME", "orders");
             restrictions["TABLE_TYPE"].AddRange(new[] { "TABLE", "VIEW" });
             Restrictions read = RoundTrip(restrictions);
             Assert.Equal(new[] { "orders" }, read["TABLE_NAME"].Cast<string>());
             Assert.Equal(new[] { "TABLE", "VIEW" }, read["TABLE_TYPE"].Cast<string>());
+
+            Assert.True(read.Contains(read["TABLE_TYPE"]));
+            read.Remove(read["TABLE_TYPE"]);
+            Assert.Equal(new[] { "TABLE_NAME" }, read.Keys.Cast<string>());
+
+            Assert.Empty(Read<Restrictions>("<Restrictions xmlns='urn:schemas-microsoft-com:xml-analysis'><RestrictionList/></Restrictions>").Keys);
+            read = Read<Restrictions>("<Restrictions xmlns='urn:schemas-microsoft-com:xml-analysis'><RestrictionList><TABLE_SCHEMA/><TABLE_NAME>orders</TABLE_NAME></RestrictionList></Restrictions>");
+            Assert.Equal(new[] { "" }, read["TABLE_SCHEMA"].Cast<string>());
+            Assert.Equal(new[] { "orders" }, read["TABLE_NAME"].Cast<string>());
+        }
+
+        private static T Read<T>(string xml)
+        {
+            XmlSerializer serializer = new XmlSerializer(typeof(T), new XmlRootAttribute(typeof(T).Name) { Namespace = "urn:schemas-microsoft-com:xml-analysis" });
+            return (T)serializer.Deserialize(new StringReader(xml));
         }
 
         private static T RoundTrip<T>(T value)
@@ -165,7 +189,7 @@ namespace ZalnoNo.Tests
             XmlSerializer serializer = new XmlSerializer(typeof(T), new XmlRootAttribute(typeof(T).Name) { Namespace = "urn:schemas-microsoft-com:xml-analysis" });
             StringWriter writer = new StringWriter();
             serializer.Serialize(writer, value);
-            return (T)serializer.Deserialize(new StringReader(writer.ToString()));
+            return Read<T>(writer.ToString());
         }
     }
 }

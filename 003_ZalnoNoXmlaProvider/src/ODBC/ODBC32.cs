@@ -181,7 +181,7 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 		   [In] short BufferLength,
 		   [Out] out short NameLength,
 		   [Out] out short DataType,
-		   [Out] out uint ColumnSize,
+		   [Out] out UIntPtr ColumnSize,
 		   [Out] out short DecimalDigits,
 		   [Out] out short Nullable
 		   );
@@ -612,11 +612,11 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 							break;
 
 						case Conversion.Bytes:
-							var bytes = new Byte[len];
+							// The indicator holds the value's whole length; a value that was
+							// truncated has only the buffer's bytes, so no more are copied.
+							var bytes = new Byte[Math.Min(len, _columnSize + 1)];
 							nvalue = bytes;
-							// The indicator holds the number of bytes actually returned, so only
-							// that many are copied.
-							Marshal.Copy(_hMem, bytes, 0, len);
+							Marshal.Copy(_hMem, bytes, 0, bytes.Length);
 							break;
 
 						case Conversion.Int64:
@@ -794,14 +794,14 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 					short DataType;
 					short Nullable;
 					short decimalDigits;
-					uint ColumnSize;
+					UIntPtr ColumnSize;
 
 					r = SQLDescribeColW(_hstmt, colNo, colName, (short)colName.Capacity, out nameLength, out DataType, out ColumnSize, out decimalDigits, out Nullable);
 
 					if (r == SQLRETURN.SUCCESS) {
 						colName.Length = nameLength;
 
-						var col = new ColDesc(colNo, colName.ToString(), DataType, ColumnSize);
+						var col = new ColDesc(colNo, colName.ToString(), DataType, (uint)ColumnSize.ToUInt64());
 						descriptors[colNo - 1] = col;
 					}
 					// Perhaps MessageText is wrong.  Try to allocate more space.
@@ -825,7 +825,7 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 
 			/// <summary>
 			/// Appends all remaining rows to resultSet, or at most MaxRows when it is positive; the
-			/// unmanaged column buffers are released only after the fetch loop ends normally.
+			/// unmanaged column buffers are released when the fetch loop ends, also on an error.
 			/// </summary>
 			public DataTable Fetch(DataTable resultSet) {
 				SQLRETURN r;
@@ -840,45 +840,50 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 
 				// if there is result data
 				if (rowCount > 0) {
-					// loop over the result columns binding them to the table
-					for (i = 0; i < rowCount; i++) {
-						r = colDescs[i].Bind(_hstmt, resultSet);
-						CheckHR(r);
-					}
+					try {
+						// loop over the result columns binding them to the table
+						for (i = 0; i < rowCount; i++) {
+							r = colDescs[i].Bind(_hstmt, resultSet);
+							CheckHR(r);
+						}
 
-					int cnt = 0;
+						int cnt = 0;
 
-					// for every row
-					for (; ; ) {
-						r = SQLFetch(_hstmt);
+						// for every row
+						for (; ; ) {
+							r = SQLFetch(_hstmt);
 
-						if (r == SQLRETURN.SUCCESS) {
-							// copy the column data to the new row
-							var newrow = resultSet.NewRow();
-
-							for (i = 0; i < rowCount; i++) {
-								colDescs[i].CopyOut(newrow);
+							if (r == SQLRETURN.SUCCESS_WITH_INFO) {
+								var txt = GetErrors(SQL_HANDLE.STMT, _hstmt);
+								// A row fetched with warnings, e.g. a truncated value, is added like
+								// any other row.
+								r = SQLRETURN.SUCCESS;
 							}
 
-							resultSet.Rows.Add(newrow);
+							if (r == SQLRETURN.SUCCESS) {
+								// copy the column data to the new row
+								var newrow = resultSet.NewRow();
 
-							// A MaxRows of zero or less fetches every row.
-							if (_maxRows > 0 && ++cnt >= _maxRows)
+								for (i = 0; i < rowCount; i++) {
+									colDescs[i].CopyOut(newrow);
+								}
+
+								resultSet.Rows.Add(newrow);
+
+								// A MaxRows of zero or less fetches every row.
+								if (_maxRows > 0 && ++cnt >= _maxRows)
+									break;
+							} else
 								break;
-						} else if (r == SQLRETURN.SUCCESS_WITH_INFO) {
-							var txt = GetErrors(SQL_HANDLE.STMT, _hstmt);
-							// A row fetched with warnings is not added; the loop just moves on to
-							// the next row.
-							r = SQLRETURN.SUCCESS;
-						} else
-							break;
+						}
+						// NO_DATA ends the loop normally and passes this check; an ERROR from SQLFetch
+						// is raised here.
+						CheckHR(r);
 					}
-					// NO_DATA ends the loop normally and passes this check; an ERROR from SQLFetch
-					// is raised here.
-					CheckHR(r);
-
-					for (i = 0; i < rowCount; i++)
-						colDescs[i].Dispose();
+					finally {
+						for (i = 0; i < rowCount; i++)
+							colDescs[i].Dispose();
+					}
 				}
 
 				return resultSet;
