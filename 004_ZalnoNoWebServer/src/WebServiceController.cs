@@ -14,7 +14,14 @@ namespace ZalnoNo.WebServer
 				sc.Start();
 				// The loop below waits with a 250 ms poll, so a start that never finishes leaves
 				// this call hanging.
-				sc.WaitForStatus(ServiceControllerStatus.StartPending);
+				// The service may pass StartPending before the wait polls, so the wait is bounded.
+				try
+				{
+					sc.WaitForStatus(ServiceControllerStatus.StartPending, TimeSpan.FromSeconds(1));
+				}
+				catch (System.ServiceProcess.TimeoutException)
+				{
+				}
 				while (sc.Status == ServiceControllerStatus.StartPending)
 				{
 					Thread.Sleep(250);
