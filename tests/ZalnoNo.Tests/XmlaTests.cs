@@ -178,17 +178,20 @@ namespace ZalnoNo.Tests
             Assert.Equal(new[] { "orders" }, read["TABLE_NAME"].Cast<string>());
         }
 
+        private static XmlSerializer Serializer<T>()
+        {
+            return new XmlSerializer(typeof(T), new XmlRootAttribute(typeof(T).Name) { Namespace = "urn:schemas-microsoft-com:xml-analysis" });
+        }
+
         private static T Read<T>(string xml)
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(T), new XmlRootAttribute(typeof(T).Name) { Namespace = "urn:schemas-microsoft-com:xml-analysis" });
-            return (T)serializer.Deserialize(new StringReader(xml));
+            return (T)Serializer<T>().Deserialize(new StringReader(xml));
         }
 
         private static T RoundTrip<T>(T value)
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(T), new XmlRootAttribute(typeof(T).Name) { Namespace = "urn:schemas-microsoft-com:xml-analysis" });
             StringWriter writer = new StringWriter();
-            serializer.Serialize(writer, value);
+            Serializer<T>().Serialize(writer, value);
             return Read<T>(writer.ToString());
         }
     }

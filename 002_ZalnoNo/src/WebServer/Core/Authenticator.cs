@@ -209,10 +209,11 @@ namespace ZalnoNo.WebServer.Core
       {
         lock (_taken)
         {
-          if (_takenWindow != NonceWindow())
+          long window = NonceWindow();
+          if (_takenWindow != window)
           {
             _taken.Clear();
-            _takenWindow = NonceWindow();
+            _takenWindow = window;
           }
 
           string key = String.Format("{0}:{1}:{2}", nonce, dict["nc"], dict["cnonce"]);
