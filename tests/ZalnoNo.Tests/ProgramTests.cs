@@ -14,7 +14,7 @@ namespace ZalnoNo.Tests
     /// </summary>
     public class ProgramTests
     {
-        private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../004_ZalnoNoWebServer/bin"));
+        private static readonly string Bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../ZalnoNo.WebServer/bin"));
 
         private static void Run(string file, string args)
         {
