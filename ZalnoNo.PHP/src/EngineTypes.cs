@@ -13,7 +13,7 @@ internal unsafe struct _zend_file_handle
     public sbyte* filename;
 }
 
-/// <summary>The host's own module: its per-thread globals and its callbacks (Module1).</summary>
+/// <summary>The host's own module: its per-thread globals and its callbacks (PhpEngine).</summary>
 internal unsafe struct _zend_module_entry
 {
     public sbyte* name;

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the PHP engine library (php5ts, a Windows DLL that can't be had here).
- * It exports only the entry points that ZalnoNo.PHP calls (SAPIBase, Module1), with the signatures
- * that Module1 declares, and hands each script to Debian's php-cgi: a CGI/1.1 environment from the
+ * It exports only the entry points that ZalnoNo.PHP calls (SAPIBase, PhpEngine), with the signatures
+ * that PhpEngine declares, and hands each script to Debian's php-cgi: a CGI/1.1 environment from the
  * registered server variables, the POST body read through read_post, the ini override as -c, and
  * php-cgi's status, headers and body passed back through the sapi module's callbacks.
  */

@@ -97,14 +97,14 @@ namespace ZalnoNo.PHP
         /// </summary>
         public static unsafe void Startup()
         {
-            Module1.tsrm_startup(1, 1, 0, null);
-            Module1.ts_resource_ex(0, null);
+            PhpEngine.tsrm_startup(1, 1, 0, null);
+            PhpEngine.ts_resource_ex(0, null);
 
             _sapi_module_struct* sapiModule = (_sapi_module_struct*)Allocate(sizeof(_sapi_module_struct));
             sapiModule->name = Ansi(ServerApi);
             sapiModule->pretty_name = Ansi(ServerApi);
             sapiModule->ub_write = Callback(new UbWriteFunc(OnWrite));
-            sapiModule->flush = Callback(new FlushFunc(Module1.FlushOutput));
+            sapiModule->flush = Callback(new FlushFunc(PhpEngine.FlushOutput));
             sapiModule->send_headers = Callback(new SendHeadersFunc(OnSendHeaders));
             sapiModule->send_header = Callback(new SendHeaderFunc(OnSendHeader));
             sapiModule->read_post = Callback(new ReadPostFunc(OnReadPost));
@@ -112,25 +112,25 @@ namespace ZalnoNo.PHP
             sapiModule->register_server_variables = Callback(new RegisterVariablesFunc(OnRegisterVariables));
             sapiModule->log_message = Callback(new LogMessageFunc(OnLogMessage));
             sapiModule->php_ini_path_override = Ansi(PHPIniPathOverride);
-            Module1.sapi_startup(sapiModule);
+            PhpEngine.sapi_startup(sapiModule);
 
             _zend_module_entry* moduleEntry = (_zend_module_entry*)Allocate(sizeof(_zend_module_entry));
             moduleEntry->name = Ansi(ServerApi);
             moduleEntry->version = Ansi(HostingVersion);
             moduleEntry->globals_size = sizeof(_zend_pws_globals);
-            moduleEntry->globals_ctor = Callback(new GlobalsFunc(Module1.InitGlobals));
-            moduleEntry->globals_dtor = Callback(new GlobalsFunc(Module1.DestroyGlobals));
-            moduleEntry->module_shutdown_func = Callback(new ModuleShutdownFunc(Module1.ModuleShutdown));
-            moduleEntry->request_startup_func = Callback(new RequestFunc(Module1.ActivateRequest));
-            moduleEntry->request_shutdown_func = Callback(new RequestFunc(Module1.DeactivateRequest));
-            if (Module1.php_module_startup(sapiModule, moduleEntry, 1) != 0)
+            moduleEntry->globals_ctor = Callback(new GlobalsFunc(PhpEngine.InitGlobals));
+            moduleEntry->globals_dtor = Callback(new GlobalsFunc(PhpEngine.DestroyGlobals));
+            moduleEntry->module_shutdown_func = Callback(new ModuleShutdownFunc(PhpEngine.ModuleShutdown));
+            moduleEntry->request_startup_func = Callback(new RequestFunc(PhpEngine.ActivateRequest));
+            moduleEntry->request_shutdown_func = Callback(new RequestFunc(PhpEngine.DeactivateRequest));
+            if (PhpEngine.php_module_startup(sapiModule, moduleEntry, 1) != 0)
                 throw new InvalidOperationException("php_module_startup failed");
         }
 
         public static unsafe void Shutdown()
         {
-            Module1.sapi_shutdown();
-            Module1.tsrm_shutdown();
+            PhpEngine.sapi_shutdown();
+            PhpEngine.tsrm_shutdown();
             foreach (IntPtr p in _allocated)
                 Marshal.FreeHGlobal(p);
             _allocated.Clear();
@@ -142,7 +142,7 @@ namespace ZalnoNo.PHP
         /// </summary>
         public unsafe void Handle()
         {
-            void*** tsrm_ls = (void***)Module1.ts_resource_ex(0, null);
+            void*** tsrm_ls = (void***)PhpEngine.ts_resource_ex(0, null);
             // SG(server_context) is the first field of the SAPI globals, the resource that
             // sapi_startup allocated first.
             void** sapiGlobals = (void**)(*tsrm_ls)[0];
@@ -152,18 +152,18 @@ namespace ZalnoNo.PHP
             IntPtr script = Marshal.StringToHGlobalAnsi(GetFilePathTranslated());
             try
             {
-                if (Module1.php_request_startup(tsrm_ls) == 0)
+                if (PhpEngine.php_request_startup(tsrm_ls) == 0)
                 {
                     _zend_file_handle file;
                     file.filename = (sbyte*)script;
-                    Module1.php_execute_script(&file, tsrm_ls);
+                    PhpEngine.php_execute_script(&file, tsrm_ls);
                 }
-                Module1.php_request_shutdown(null);
+                PhpEngine.php_request_shutdown(null);
             }
             finally
             {
                 sapiGlobals[0] = null;
-                Module1.FreeContextHandle(&context);
+                PhpEngine.FreeContextHandle(&context);
                 Marshal.FreeHGlobal(script);
                 if (__cookie != null)
                 {
@@ -227,7 +227,7 @@ namespace ZalnoNo.PHP
                     continue;
                 IntPtr n = Marshal.StringToHGlobalAnsi(name);
                 IntPtr v = Marshal.StringToHGlobalAnsi(value);
-                Module1.php_register_variable((sbyte*)n, (sbyte*)v, track_vars_array, tsrm_ls);
+                PhpEngine.php_register_variable((sbyte*)n, (sbyte*)v, track_vars_array, tsrm_ls);
                 Marshal.FreeHGlobal(n);
                 Marshal.FreeHGlobal(v);
             }

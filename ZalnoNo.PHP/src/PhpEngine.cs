@@ -6,18 +6,18 @@ using System.Security;
 /// Native entry points of the embedded engine plus the callbacks it invokes; every import uses the
 /// C calling convention so the caller cleans the stack.
 /// </summary>
-internal class Module1{
+internal class PhpEngine{
     [DllImport("php5ts", EntryPoint = "php_info_print_table_end", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void php_info_print_table_end();
 
     [DllImport("php5ts", EntryPoint = "zend_register_ini_entries", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int zend_register_ini_entries(_zend_ini_entry* p0, int p1, void*** p2);
+    public static extern unsafe int zend_register_ini_entries(_zend_ini_entry* ini_entry, int module_number, void*** tsrm_ls);
 
     [DllImport("php5ts", EntryPoint = "_array_init", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int _array_init(_zval_struct* p0);
+    public static extern unsafe int _array_init(_zval_struct* arg);
 
     [DllImport("php5ts", EntryPoint = "sapi_shutdown", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -29,31 +29,31 @@ internal class Module1{
 
     [DllImport("php5ts", EntryPoint = "php_info_print_table_colspan_header", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void php_info_print_table_colspan_header(int p0, sbyte* p1);
+    public static extern unsafe void php_info_print_table_colspan_header(int num_cols, sbyte* header);
 
     [DllImport("php5ts", EntryPoint = "php_execute_script", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int php_execute_script(_zend_file_handle* p0, void*** p1);
+    public static extern unsafe int php_execute_script(_zend_file_handle* primary_file, void*** tsrm_ls);
 
     [DllImport("php5ts", EntryPoint = "display_ini_entries", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void display_ini_entries(_zend_module_entry* p0);
+    public static extern unsafe void display_ini_entries(_zend_module_entry* module);
 
     [DllImport("php5ts", EntryPoint = "php_body_write", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int php_body_write(sbyte* p0, uint p1, void*** p2);
+    public static extern unsafe int php_body_write(sbyte* str, uint str_length, void*** tsrm_ls);
 
     [DllImport("php5ts", EntryPoint = "php_register_variable", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void php_register_variable(sbyte* p0, sbyte* p1, _zval_struct* p2, void*** p3);
+    public static extern unsafe void php_register_variable(sbyte* var, sbyte* val, _zval_struct* track_vars_array, void*** tsrm_ls);
 
     [DllImport("php5ts", EntryPoint = "add_assoc_string_ex", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int add_assoc_string_ex(_zval_struct* p0, sbyte* p1, uint p2, sbyte* p3, int p4);
+    public static extern unsafe int add_assoc_string_ex(_zval_struct* arg, sbyte* key, uint key_length, sbyte* str, int duplicate);
 
     [DllImport("php5ts", EntryPoint = "php_module_startup", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int php_module_startup(_sapi_module_struct* p0, _zend_module_entry* p1, uint p2);
+    public static extern unsafe int php_module_startup(_sapi_module_struct* sf, _zend_module_entry* additional_modules, uint num_additional_modules);
 
     [DllImport("php5ts", EntryPoint = "tsrm_shutdown", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
@@ -61,27 +61,27 @@ internal class Module1{
 
     [DllImport("php5ts", EntryPoint = "php_request_startup", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int php_request_startup(void*** p0);
+    public static extern unsafe int php_request_startup(void*** tsrm_ls);
 
     [DllImport("php5ts", EntryPoint = "ts_resource_ex", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* ts_resource_ex(int p0, uint* p1);
+    public static extern unsafe void* ts_resource_ex(int id, uint* th_id);
 
     [DllImport("php5ts", EntryPoint = "sapi_startup", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void sapi_startup(_sapi_module_struct* p0);
+    public static extern unsafe void sapi_startup(_sapi_module_struct* sf);
 
     [DllImport("php5ts", EntryPoint = "tsrm_startup", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int tsrm_startup(int p0, int p1, int p2, sbyte* p3);
+    public static extern unsafe int tsrm_startup(int expected_threads, int expected_resources, int debug_level, sbyte* debug_filename);
 
     [DllImport("php5ts", EntryPoint = "php_request_shutdown", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void php_request_shutdown(void* p0);
+    public static extern unsafe void php_request_shutdown(void* dummy);
 
     [DllImport("php5ts", EntryPoint = "zend_unregister_ini_entries", SetLastError = true, CallingConvention = CallingConvention.Cdecl)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void zend_unregister_ini_entries(int p0, void*** p1);
+    public static extern unsafe void zend_unregister_ini_entries(int module_number, void*** tsrm_ls);
 
     /// <summary>
     /// Module shutdown callback: releases the settings this module registered under its module
@@ -122,11 +122,11 @@ internal class Module1{
     }
 
     /// <summary>
-    /// Writes 1 into the first byte of the per-thread globals; all other fields are left as the
-    /// engine allocated them.
+    /// Marks the per-thread globals initialized; all other fields are left as the engine
+    /// allocated them.
     /// </summary>
     internal unsafe static void InitGlobals(ZalnoNo.PHP._zend_pws_globals* pws_globals, void*** tsrm_ls){
-        *(sbyte*)pws_globals = 1;
+        pws_globals->initialized = 1;
     }
 
     /// <summary>
@@ -135,14 +135,14 @@ internal class Module1{
     internal unsafe static void DestroyGlobals(ZalnoNo.PHP._zend_pws_globals* pws_globals, void*** tsrm_ls){}
 
     /// <summary>
-    /// Frees the handle kept in the first int of the context and zeroes that slot, so a later
+    /// Frees the handle kept in the context and zeroes that slot, so a later
     /// FlushOutput sees 0 there instead of a freed handle. This must run only once per handle,
     /// since freeing the same handle twice throws.
     /// </summary>
     internal unsafe static void FreeContextHandle(ZalnoNo.PHP.Context* context){
-        IntPtr handlePtr = new IntPtr(*(int*)context);
+        IntPtr handlePtr = new IntPtr(context->handle);
         GCHandle hnd = (GCHandle)handlePtr;
         hnd.Free();
-        *(int*)context = 0;
+        context->handle = 0;
     }
 }
