@@ -109,14 +109,7 @@ namespace ZalnoNo.WebServer.Core
       return Manager.CreateObject(AppID, type, VirtualPathUtility.RemoveTrailingSlash(VirtualPath), PhysicalPath, true, true);
     }
 
-    private EventHandler _hostCreated;
-    public event EventHandler HostCreated
-    {
-      [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-      add { this._hostCreated = (EventHandler)System.Delegate.Combine(this._hostCreated, value); }
-      [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-      remove { this._hostCreated = (EventHandler)System.Delegate.Remove(this._hostCreated, value); }
-    }
+    public event EventHandler HostCreated;
 
     private AspDotNETHost GetHost(bool create)
     {
@@ -136,8 +129,8 @@ namespace ZalnoNo.WebServer.Core
               Host = (AspDotNETHost)CreateRegisteredObject (hostType);
               if (Host != null) {
                 Host.Start (Configuration.GetConfiguration ());
-                if (_hostCreated != null) {
-                  _hostCreated (this, EventArgs.Empty);
+                if (HostCreated != null) {
+                  HostCreated (this, EventArgs.Empty);
                 }
               }
             }

@@ -145,7 +145,7 @@ namespace ZalnoNo.WebServer.Core
       if (nonce == null)
       {
         MD5CryptoServiceProvider md5 = new MD5CryptoServiceProvider();
-        nonce = MD5Hash(md5, "{0}:{1}:{2}", Request.Connection.RemoteIP.ToString(), _serverKey, window);
+        nonce = MD5Hash(md5, "{0}:{1}:{2}", Request.Connection.RemoteIP, _serverKey, window);
         Request.Connection.SetProperty("nonce" + window, nonce);
       }
 

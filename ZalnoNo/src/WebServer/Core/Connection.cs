@@ -269,7 +269,7 @@ internal sealed class Connection : MarshalByRefObject
 				this.MustClose = true;
 			}
 			else {
-			    request.SendError(500, HttpWorkerRequest.GetStatusDescription(500));
+			    request.SendError(Err.SERVER_ERROR, HttpWorkerRequest.GetStatusDescription(Err.SERVER_ERROR));
 			}
 		}
   	}

@@ -309,7 +309,7 @@ namespace ZalnoNo.WebServer.Core
         {
           value = Parent.PhysicalPath;
           if (value != null)
-            value = Path.Combine(Parent.PhysicalPath, Name);
+            value = Path.Combine(value, Name);
         }
 
         return value;
@@ -442,7 +442,7 @@ namespace ZalnoNo.WebServer.Core
       }
     }
 
-    // DeterminPathInfo
+    // DeterminePathInfo
 
     public void DeterminePathInfo(RequestData Request)
     {
@@ -467,7 +467,7 @@ namespace ZalnoNo.WebServer.Core
         string segment = Uri.UnescapeDataString(segments[j]);
 
         // Uri segments with index <= Level have already been
-        // used to locate the our current location,
+        // used to locate our current location,
         // adding them to the physical path could result in
         // the wrong directory being hit.
 

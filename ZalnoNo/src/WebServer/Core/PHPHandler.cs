@@ -109,13 +109,13 @@ namespace ZalnoNo.WebServer.Core
 				vars.Add ("SERVER_PROTOCOL", _request.Proto);
 				vars.Add ("SERVER_NAME", _request.Uri.Host);
 				vars.Add ("SERVER_PORT", _request.Uri.Port.ToString ());
-				vars.Add ("SERVER_ADDR", _request.Connection.LocalIP.ToString ());
+				vars.Add ("SERVER_ADDR", _request.Connection.LocalIP);
 
 				if (_request.Connection.IsSecure) {
 					vars.Add ("HTTPS", "ON");
 				}
 
-				vars.Add ("REMOTE_ADDR", _request.Connection.RemoteIP.ToString ());
+				vars.Add ("REMOTE_ADDR", _request.Connection.RemoteIP);
 				vars.Add ("CONTENT_TYPE", _request.Headers[HttpRequestHeader.ContentType]);
 				vars.Add ("CONTENT_LENGTH", _request.Headers[HttpRequestHeader.ContentLength]);
 

@@ -477,7 +477,7 @@ namespace ZalnoNo.WebServer.Core {
         }
 
         public void SendError (int status) {
-            SendError (status, null as string, true);
+            SendError (status, null, true);
         }
 
         public void SendError (int status, string msg) {

@@ -19,12 +19,12 @@ namespace ZalnoNo.WebServer.Core
 		
 		public void SetDefaultHandler(IHandler handler)
 		{
-			this._maps[_defaultKey] = handler as IHandler;
+			this._maps[_defaultKey] = handler;
 		}
 		
 		public void SetHandler(string name, IHandler handler)
 		{
-			this._maps[name] = handler as IHandler;
+			this._maps[name] = handler;
 		}
 		
 		void IHandler.Handle(RequestData request)

@@ -96,7 +96,7 @@ namespace ZalnoNo.WebServer.Core
 					sb.AppendFormat ("{0,37}<A href=\"..\">..</A>\r\n", "");
 				}
 
-				ZendZIPDirectory (sb, root ? "" : file.FileName, uriPath);
+				SendZipDirectory (sb, root ? "" : file.FileName, uriPath);
 
 				sb.Append ("    </pre>\r\n");
 				UI.BuildPageFooter (sb);
@@ -138,7 +138,7 @@ namespace ZalnoNo.WebServer.Core
 			return (file.ExternalAttributes & (UInt32)FileAttributes.Directory) != 0;
 		}
 
-		private void ZendZIPDirectory (StringBuilder sb, string prefix, string url)
+		private void SendZipDirectory (StringBuilder sb, string prefix, string url)
 		{
 			string pattern = String.Format ("^{0}[^/]+/?$", Regex.Escape (prefix));
 			int cut = prefix.Length;
