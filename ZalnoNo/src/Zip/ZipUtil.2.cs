@@ -91,10 +91,10 @@ internal class CentralDirectory
 	private void ReadEndOfCentralDirectory(ZipReader reader)
 	{
 		uint signature = reader.Read32();
-		ushort stub1 = reader.Read16();
-		ushort stub2 = reader.Read16();
-		ushort cdn1 = reader.Read16();
-		ushort cdn2 = reader.Read16();
+		ushort diskNumber = reader.Read16();
+		ushort centralDirectoryDisk = reader.Read16();
+		ushort entriesOnDisk = reader.Read16();
+		ushort totalEntries = reader.Read16();
 
 		reader.Read32();
 		uint cdOffset = reader.Read32();
@@ -103,7 +103,7 @@ internal class CentralDirectory
 		if (signature != 0x06054b50)
 			throw new ZipException("Bad EndOfCentralDirectory magic");
 
-		if (stub1 != 0 || stub1 != stub2 || cdn1 != cdn2)
+		if (diskNumber != 0 || diskNumber != centralDirectoryDisk || entriesOnDisk != totalEntries)
 			throw new ZipException("Cannot handle multi-file Zip archives");
 
 		if (reader.Position + commentLength > reader.Length)
@@ -891,7 +891,7 @@ public enum ZipFlags : uint
 	//   4 - Fast compression mode
 	//   6 - Super compression mode
 	ImplodingWith8KWindow = 0x0002,
-	ImplodingWith3SFTress = 0x0004,
+	ImplodingWith3SFTrees = 0x0004,
 
 	DeflateNormal = 0x0000,
 	DeflateMaximum = 0x0002,

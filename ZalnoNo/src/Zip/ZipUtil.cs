@@ -12,19 +12,19 @@ namespace ZalnoNo.Zip
 		{
 			uint[] crcTable = new uint[256];
 
-			int[] i = { 0, 1, 2, 4, 5, 7, 8, 10, 11, 12, 16, 22, 23, 26 };
+			int[] terms = { 0, 1, 2, 4, 5, 7, 8, 10, 11, 12, 16, 22, 23, 26 };
 
-			uint b = 0;
+			uint polynomial = 0;
 
-			for (int j = 0; j < i.Length; j++) {
-				b |= 1u << (31 - i[j]);
+			for (int j = 0; j < terms.Length; j++) {
+				polynomial |= 1u << (31 - terms[j]);
 			}
 
 			for (int n = 0; n < 256; n++) {
 				uint crc = (uint)n;
 				for (int k = 0; k < 8; ++k) {
 					if ((crc & 1) != 0) {
-						crc = b ^ (crc >> 1);
+						crc = polynomial ^ (crc >> 1);
 					} else {
 						crc >>= 1;
 					}
