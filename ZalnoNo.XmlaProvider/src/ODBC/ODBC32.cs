@@ -702,7 +702,7 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 					case SQLRETURN.SUCCESS_WITH_INFO:
 						// Reading the diagnostics also consumes them, so warnings do not carry
 						// over to the next call.
-						var txt = GetErrors(SQL_HANDLE.STMT, _hstmt);
+						GetErrors(SQL_HANDLE.STMT, _hstmt);
 						break;
 
 					case SQLRETURN.ERROR:
@@ -804,10 +804,9 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 						var col = new ColDesc(colNo, colName.ToString(), DataType, (uint)ColumnSize.ToUInt64());
 						descriptors[colNo - 1] = col;
 					}
-					// Perhaps MessageText is wrong.  Try to allocate more space.
 					else if (r == SQLRETURN.SUCCESS_WITH_INFO) {
 						colName.EnsureCapacity(nameLength + 1);
-						var txt = GetErrors(SQL_HANDLE.STMT, _hstmt);
+						GetErrors(SQL_HANDLE.STMT, _hstmt);
 						// Describes the same column again after growing the name buffer, because
 						// SUCCESS_WITH_INFO here means the name was truncated.
 						colNo--;
@@ -830,19 +829,18 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 			public DataTable Fetch(DataTable resultSet) {
 				SQLRETURN r;
 
-				int rowCount;
+				int columnCount;
 				ushort i;
 
 				// get a list of descriptors
 				ColDesc[] colDescs = GetDescriptors();
-				// Holds the number of columns, not rows.
-				rowCount = colDescs.Length;
+				columnCount = colDescs.Length;
 
 				// if there is result data
-				if (rowCount > 0) {
+				if (columnCount > 0) {
 					try {
 						// loop over the result columns binding them to the table
-						for (i = 0; i < rowCount; i++) {
+						for (i = 0; i < columnCount; i++) {
 							r = colDescs[i].Bind(_hstmt, resultSet);
 							CheckHR(r);
 						}
@@ -854,7 +852,7 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 							r = SQLFetch(_hstmt);
 
 							if (r == SQLRETURN.SUCCESS_WITH_INFO) {
-								var txt = GetErrors(SQL_HANDLE.STMT, _hstmt);
+								GetErrors(SQL_HANDLE.STMT, _hstmt);
 								// A row fetched with warnings, e.g. a truncated value, is added like
 								// any other row.
 								r = SQLRETURN.SUCCESS;
@@ -864,7 +862,7 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 								// copy the column data to the new row
 								var newrow = resultSet.NewRow();
 
-								for (i = 0; i < rowCount; i++) {
+								for (i = 0; i < columnCount; i++) {
 									colDescs[i].CopyOut(newrow);
 								}
 
@@ -881,7 +879,7 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 						CheckHR(r);
 					}
 					finally {
-						for (i = 0; i < rowCount; i++)
+						for (i = 0; i < columnCount; i++)
 							colDescs[i].Dispose();
 					}
 				}
@@ -917,7 +915,7 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 
 			public Connection() {
 				_henv = IntPtr.Zero;
-				_henv = IntPtr.Zero;
+				_hdbc = IntPtr.Zero;
 			}
 
 
@@ -929,8 +927,8 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 			void CheckHR(SQLRETURN hr) {
 				switch (hr) {
 					case SQLRETURN.SUCCESS_WITH_INFO:
-						var txt1 = GetErrors(SQL_HANDLE.ENV, _henv);
-						var txt2 = GetErrors(SQL_HANDLE.DBC, _hdbc);
+						GetErrors(SQL_HANDLE.ENV, _henv);
+						GetErrors(SQL_HANDLE.DBC, _hdbc);
 						break;
 
 					case SQLRETURN.ERROR:
@@ -1016,14 +1014,14 @@ namespace ZalnoNo.XmlaProvider.ODBC {
 					// The buffer length is given in bytes, hence twice the character capacity.
 					var hr = SQLGetInfoW(_hdbc, info, infoValue, (short)(infoValue.Capacity * 2), out infoLength);
 
-					if ((hr == SQLRETURN.SUCCESS)) {
+					if (hr == SQLRETURN.SUCCESS) {
 						result = infoValue.ToString();
 						break;
-					} else if ((hr == SQLRETURN.SUCCESS_WITH_INFO)) {
-						var txt = GetErrors(SQL_HANDLE.DBC, _hdbc);
+					} else if (hr == SQLRETURN.SUCCESS_WITH_INFO) {
+						GetErrors(SQL_HANDLE.DBC, _hdbc);
 						infoValue.EnsureCapacity(infoLength);
 					} else {
-						var txt = GetErrors(SQL_HANDLE.DBC, _hdbc);
+						GetErrors(SQL_HANDLE.DBC, _hdbc);
 						result = defaultValue;
 						break;
 					}
