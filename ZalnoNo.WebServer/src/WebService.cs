@@ -19,7 +19,6 @@ namespace ZalnoNo.WebServer
 		{
 			CanPauseAndContinue = false;
 			CanHandlePowerEvent = false;
-			CanPauseAndContinue = false;
 			CanHandleSessionChangeEvent = false;
 			CanShutdown = true;
 			AutoLog = false;
