@@ -182,15 +182,15 @@ namespace ZalnoNo.Zip
 			Crc = reader.Read32 ();
 			CompressedSize = reader.Read32 ();
 			UncompressedSize = reader.Read32 ();
-			UInt16 length1 = reader.Read16 ();
-			UInt16 length2 = reader.Read16 ();
+			UInt16 fileNameLength = reader.Read16 ();
+			UInt16 extraFieldLength = reader.Read16 ();
 
-			byte[] fname = new byte[length1];
-			reader.Read (fname, length1);
+			byte[] fname = new byte[fileNameLength];
+			reader.Read (fname, fileNameLength);
 			FileName = ZipUtil.ToUnicode (fname);
 
-			ExtraField = new byte[length2];
-			reader.Read (ExtraField, length2);
+			ExtraField = new byte[extraFieldLength];
+			reader.Read (ExtraField, extraFieldLength);
 		}
 
 		public void ReadDataDescriptor (ZipReader reader)
@@ -223,23 +223,23 @@ namespace ZalnoNo.Zip
 			CompressedSize = reader.Read32 ();
 			UncompressedSize = reader.Read32 ();
 
-			UInt16 length1 = reader.Read16 ();
-			UInt16 length2 = reader.Read16 ();
-			UInt16 length3 = reader.Read16 ();
+			UInt16 fileNameLength = reader.Read16 ();
+			UInt16 extraFieldLength = reader.Read16 ();
+			UInt16 commentLength = reader.Read16 ();
 			DiskNumberStart = reader.Read16 ();
 			InternalAttributes = reader.Read16 ();
 			ExternalAttributes = reader.Read32 ();
 			Position = reader.Read32 ();
 
-			byte[] fname = new byte[length1];
-			reader.Read (fname, length1);
+			byte[] fname = new byte[fileNameLength];
+			reader.Read (fname, fileNameLength);
 			FileName = ZipUtil.ToUnicode (fname);
 
-			ExtraField = new byte[length2];
-			reader.Read (ExtraField, length2);
+			ExtraField = new byte[extraFieldLength];
+			reader.Read (ExtraField, extraFieldLength);
 
-			byte[] comments = new byte[length3];
-			reader.Read (comments, length3);
+			byte[] comments = new byte[commentLength];
+			reader.Read (comments, commentLength);
 			Comments = ZipUtil.ToUnicode (comments);
 		}
 
